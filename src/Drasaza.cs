@@ -230,8 +230,8 @@ namespace Drasaza
         private void OwnerClosed(object sender, EventArgs e) { Dispose(); }
         internal void Show(Form owner, bool beginFade = true)
         {
-            // A disposed owner means the ghost is discarded without being shown.
-            if (owner != null && owner.IsDisposed) { Dispose(); return; }
+            // A disposed owner, or a host other than Windows, means the ghost is discarded unshown.
+            if (!NativeTheme.IsWindows || owner != null && owner.IsDisposed) { Dispose(); return; }
             this.owner = owner;
             if (owner != null) { owner.FormClosed += OwnerClosed; owner.Disposed += OwnerClosed; }
             try
