@@ -154,8 +154,8 @@ public partial class FlowCanvas : Control {
         // click selects the edge without rewiring it.
         rewireMoved |= Math.Abs(e.X - rewireOrigin.X) + Math.Abs(e.Y - rewireOrigin.Y) > 4;
         FlowNode target = HitNode(ClientToWorld(e.Location));
-        // Start/end blocks cannot receive a rewired arrow, so they show the no-drop cursor.
-        Cursor = target != null && target.Kind == NodeKind.StartEnd ? Cursors.No : Cursors.Cross;
+        // Start blocks cannot receive a rewired arrow, so they show the no-drop cursor.
+        Cursor = target != null && target.Kind == NodeKind.Start ? Cursors.No : Cursors.Cross;
         RequestFrameRepaint(); return true;
     }
     bool EndRewire(MouseEventArgs e) {
@@ -170,7 +170,7 @@ public partial class FlowCanvas : Control {
             BeginConnect(cableModel.From, cableModel.Branch);
             ShowBlockPicker(e.Location);
             Report("Scegli una casella da inserire in questo ramo. Chiudi per mantenere il collegamento.");
-        } else if (moved && cableModel != null && target != null && target.Kind != NodeKind.StartEnd && target.Id != cableModel.To) {
+        } else if (moved && cableModel != null && target != null && target.Kind != NodeKind.Start && target.Id != cableModel.To) {
             // Handlers of the changing event may replace the diagram; the edit is applied only if
             // the same diagram is still loaded.
             RaiseDiagramChanging();
@@ -185,9 +185,9 @@ public partial class FlowCanvas : Control {
         if (from == null) return;
         // Over no valid block, the preview leaves the outlet sideways by 28 units, to the left for
         // the true branch, and then heads straight to the pointer.
-        List<PointF> pts = target != null && target.Kind != NodeKind.StartEnd ? RouteEdge(from, target, cable.Branch) : CleanPoints(new List<PointF> { OutputPoint(from, cable.Branch), new PointF(OutputPoint(from, cable.Branch).X + (cable.Branch == "true" ? -28 : 28), OutputPoint(from, cable.Branch).Y), ClientToWorld(_lastMouse) });
+        List<PointF> pts = target != null && target.Kind != NodeKind.Start ? RouteEdge(from, target, cable.Branch) : CleanPoints(new List<PointF> { OutputPoint(from, cable.Branch), new PointF(OutputPoint(from, cable.Branch).X + (cable.Branch == "true" ? -28 : 28), OutputPoint(from, cable.Branch).Y), ClientToWorld(_lastMouse) });
         using (GraphicsPath path = RoundedRoute(pts, 10)) using (var p = new Pen(Ui.Blue, 2.5f / Math.Max(.5f, _zoom)) { DashStyle = DashStyle.Dash, StartCap = LineCap.Round, EndCap = LineCap.Round }) g.DrawPath(p, path);
-        if (target != null && target.Kind != NodeKind.StartEnd) using (GraphicsPath shape = NodeShape(target.Kind, GetNodeBounds(target))) using (var p = new Pen(Ui.Blue, 2 / _zoom)) g.DrawPath(p, shape);
+        if (target != null && target.Kind != NodeKind.Start) using (GraphicsPath shape = NodeShape(target.Kind, GetNodeBounds(target))) using (var p = new Pen(Ui.Blue, 2 / _zoom)) g.DrawPath(p, shape);
     }
     void ClearInsertPreview() {
         foreach (var route in insertRoutes) route.Dispose(); insertRoutes.Clear(); insertHover = null; insertStrength = 0; insertReady = false;

@@ -80,7 +80,7 @@ namespace Drasaza {
             var node = CreateNodeCandidate(kind, center);
             var previous = ModelPositions();
             RaiseDiagramChanging();
-            _diagram.Nodes.Add(node); FlowPlacement.Reflow(_diagram, node.Id);
+            _diagram.Nodes.Add(node); FlowPlacement.Reflow(_diagram, node.Id, null, null, false);
             SelectNode(node.Id); RaiseDiagramChanged();
             // The previous position is set 16/zoom world units lower so the new node animates down
             // into place; 16 is about 16 screen pixels at any zoom.

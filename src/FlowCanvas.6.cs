@@ -60,7 +60,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
             SetHoverNode(hoverId);
             _toolTip.SetToolTip(this, hit == null || IsConnecting ? string.Empty : TypeLabel(hit.Kind) + "\n" + FriendlyNodeText(hit) + "\nDoppio clic per modificare");
         }
-        if (IsConnecting) { Cursor = hit != null && hit.Kind == NodeKind.Terminator ? Cursors.No : Cursors.Cross; RequestFrameRepaint(); } else Cursor = PortNodeAt(hoverWorld) != null ? Cursors.Cross : (hit != null || HitEdge(hoverWorld) != null ? Cursors.Hand : Cursors.Default);
+        if (IsConnecting) { Cursor = hit != null && hit.Kind == NodeKind.Start ? Cursors.No : Cursors.Cross; RequestFrameRepaint(); } else Cursor = PortNodeAt(hoverWorld) != null ? Cursors.Cross : (hit != null || HitEdge(hoverWorld) != null ? Cursors.Hand : Cursors.Default);
     }
     protected override void OnMouseUp(MouseEventArgs e) {
         base.OnMouseUp(e);
@@ -183,7 +183,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
     private bool DragDisplaced(Point point) {
         // The drag threshold scales with DPI and never drops below 6 px. It is 6 at 96 DPI and 9
         // at 144 DPI, because ceil(144·6/96) = 9.
-        int threshold = Math.Max(6, (int)Math.Ceiling(DeviceDpi * 6f / 96f));
+        int threshold = Math.Max(6, (int)Math.Ceiling(NativeTheme.DpiScale(this) * 6f));
         // Squared distances in long avoid a square root and cannot overflow for client
         // coordinates.
         long dx = point.X - _mouseDown.X, dy = point.Y - _mouseDown.Y; return dx * dx + dy * dy > threshold * threshold;
@@ -284,7 +284,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
     private void CompleteConnection(FlowNode target) {
         FlowNode source = FindNode(_connectSourceId);
         if (source == null || _diagram == null) { CancelConnection(false); return; }
-        if (target.Kind == NodeKind.Terminator) { Report("Inizio apre il diagramma: scegli un altro blocco di arrivo."); return; }
+        if (target.Kind == NodeKind.Start) { Report("Inizio apre il diagramma: scegli un altro blocco di arrivo."); return; }
         string branch = _connectBranch;
         FlowEdge existing = _diagram.Edges.FirstOrDefault(e => e.From == source.Id && e.Branch == branch);
         if (existing != null && existing.To == target.Id) { CancelConnection(false); SelectEdge(existing.Id); Report("I due blocchi sono già collegati."); return; }

@@ -331,6 +331,9 @@ namespace Drasaza {
                 target.CompositingQuality = CompositingQuality.HighSpeed;
                 target.DrawImageUnscaled(_portable, 0, 0);
                 target.Restore(old);
+                // libgdiplus restores the mode's value but keeps copying, so it is applied again
+                // for the overlays that blend over the frame.
+                target.CompositingMode = target.CompositingMode;
                 return true;
             }
 

@@ -122,7 +122,7 @@ void DrawConnectionPreview(Graphics graphics) {
 var source=FindNode(_connectSourceId); if(source==null) return;
 var target=HitNode(ClientToWorld(_lastMouse));
 List<PointF> points;
-if(target!=null&&target.Kind!=NodeKind.Terminal)
+if(target!=null&&target.Kind!=NodeKind.Start)
 points=RouteEdge(source,target,_connectBranch);
 else {
 var start=OutputPoint(source,_connectBranch);
@@ -136,7 +136,7 @@ points.Add(new PointF(ClientToWorld(_lastMouse).X,points[points.Count-1].Y)); po
 using(var path=RoundedRoute(points,10))
 using(var pen=new Pen(Accent,2f/Math.Max(.75f,_zoom))) { pen.DashPattern=new[]{4f,3f}; pen.StartCap=LineCap.Round; pen.EndCap=LineCap.Round; graphics.DrawPath(pen,path); }
 if(points.Count>1) DrawArrow(graphics,points[points.Count-2],points[points.Count-1],Accent,8);
-if(target!=null&&target.Kind!=NodeKind.Terminal) {
+if(target!=null&&target.Kind!=NodeKind.Start) {
 var bounds=DisplayBounds(target); bounds.Inflate(4,4);
 using(var targetPath=NodeShape(target.Kind,bounds))
 using(var highlight=new Pen(Color.FromArgb(130,Accent),2f/Math.Max(.75f,_zoom))) graphics.DrawPath(highlight,targetPath);
@@ -343,9 +343,9 @@ if(multi) {
 // Ctrl-click on an already selected node is deferred: the node is deselected on release only if no
 // drag happened.
 if((GetInteractionModifiers()&Keys.Control)!=0 && _selectedNodeIds.Contains(node.Id)) _toggleOffOnClickId=node.Id;
-SetSelection(_selectedNodeIds.Concat(new[]{node.Id}));
+SetSelection(_selectedNodeIds.Concat(new[]{node.Id}),null);
 }
-else if(!_selectedNodeIds.Contains(node.Id)) SetSelection(new[]{node.Id});
+else if(!_selectedNodeIds.Contains(node.Id)) SetSelection(new[]{node.Id},null);
 else if(_selectedNodeIds.Count>1) _collapseOnClickId=node.Id;
 _dragNode=node; _dragNodeOrigin=new PointF(node.X,node.Y);
 // The origins of every selected node are snapshotted so a drag moves the whole selection by the

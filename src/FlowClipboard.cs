@@ -18,9 +18,10 @@ namespace Drasaza {
         internal const string Format = "Drasaza.Blocks.v1";
         /// <summary>
         /// Registered once at type load; zero means registration failed and ContainsBlocks then
-        /// reports false.
+        /// reports false. Off Windows there is no user32: the managed clipboard carries the format
+        /// by name instead.
         /// </summary>
-        private static readonly uint NativeFormat = RegisterClipboardFormat(Format);
+        private static readonly uint NativeFormat = NativeTheme.IsWindows ? RegisterClipboardFormat(Format) : 0;
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern uint RegisterClipboardFormat(string name);
@@ -40,7 +41,7 @@ namespace Drasaza {
         private static extern bool GlobalUnlock(IntPtr handle);
 
         internal static bool ContainsBlocks {
-            get { return NativeFormat != 0 && IsClipboardFormatAvailable(NativeFormat); }
+            get { return NativeTheme.IsWindows ? NativeFormat != 0 && IsClipboardFormatAvailable(NativeFormat) : Clipboard.ContainsData(Format); }
         }
 
         private static DataContractJsonSerializer Serializer() {
@@ -123,6 +124,7 @@ namespace Drasaza {
 
         internal static Diagram Read() {
             if(!ContainsBlocks) return null;
+            if(!NativeTheme.IsWindows) { var managed = Clipboard.GetData(Format) as MemoryStream; return Decode(managed == null ? null : managed.ToArray()); }
             bool opened = false;
             // Up to 5 tries with a 40 ms pause between them, none after the last.
             for(int attempt = 0; attempt < 5 && !opened; attempt++) {

@@ -144,7 +144,7 @@ private void RenderWorkspace(){desktopHeading.Text=lesson==null?"DRASAZA / Blocc
 
 private void AdoptRequiredNode(){
  if(lesson==null||session.Step>=lesson.steps.Length)return;
- TutorStep step=lesson.steps[session.Step];if(step.action!=TutorAction.Add||Tutor.Find(session.Document,step.node)!=null)return;
+ TutorStep step=lesson.steps[session.Step];if(step.action!=Tutor.Add||Tutor.Find(session.Document,step.node)!=null)return;
  FlowNode added=Tutor.Find(session.Document,canvas.SelectedNodeId);
  // Only a block that is not already one of the lesson's named parts is renamed. This avoids giving
  // two lesson parts the same id.
@@ -216,7 +216,7 @@ private void ShowEditor(){
   y=EditorText("Cosa rivedere",y,12,true,Ui.Ink);y=EditorText(FeedbackSummary(feedback),y);
   y=EditorButton("Capisci questa prova",y,()=>TutorTextDialog.ShowText(this,"Perché questa prova fallisce",feedback.Text+"\n\n"+feedback.Trace));
   y=EditorButton("Correggi questo passo",y,Correct);}
- if(lesson!=null&&session.Step<lesson.steps.Length&&lesson.steps[session.Step].action==TutorAction.Input){
+ if(lesson!=null&&session.Step<lesson.steps.Length&&lesson.steps[session.Step].action==Tutor.Value){
   y=EditorText("Il dato durante l'esecuzione",y,13,true,Ui.Ink);
   y=EditorText("Qui scrivi il valore richiesto, non il nome della variabile né un calcolo.",y);
   runtimeValue=Ui.TextBox(false);runtimeValue.Name="TutorRuntimeValue";runtimeValue.AccessibleName="Valore Input dell'esercizio";runtimeValue.Text=session.RuntimeValue;runtimeValue.MaxLength=32768;
@@ -279,9 +279,9 @@ private void UpdateTask()
     else
     {
         TutorStep step = lesson.steps[session.Step]; FlowNode node = Tutor.Find(session.Document, step.node);
-        // The label mirrors the branches in Primary. A Type step counts as filled if the node or
+        // The label mirrors the branches in Primary. A Write step counts as filled if the node or
         // any of its drafts has non-blank text.
-        primary.Text = step.action == TutorAction.Add && node == null ? "Aggiungi una casella" : step.action == TutorAction.Type && node != null && string.IsNullOrWhiteSpace(node.Text) && !session.Drafts.Any(d => d.Node == node.Id && !string.IsNullOrWhiteSpace(d.Text)) ? "Scrivi nel blocco" : step.action == TutorAction.Connect && Tutor.Outgoing(session.Document, step.a, step.branch) == null ? "Collega le caselle" : "Controlla questo passo";
+        primary.Text = step.action == Tutor.Add && node == null ? "Aggiungi una casella" : step.action == Tutor.Write && node != null && string.IsNullOrWhiteSpace(node.Text) && !session.Drafts.Any(d => d.Node == node.Id && !string.IsNullOrWhiteSpace(d.Text)) ? "Scrivi nel blocco" : step.action == Tutor.ConnectAction && Tutor.Outgoing(session.Document, step.a, step.branch) == null ? "Collega le caselle" : "Controlla questo passo";
     }
     if (undoButton != null) undoButton.Enabled = undo.Count > 0;
     if (redoButton != null) redoButton.Enabled = redo.Count > 0;UpdateTrialFocus();
@@ -301,7 +301,7 @@ private void Primary(){if(checking)return;
   // When a step still needs an add, some typing or a connection, the main button performs that
   // action instead of checking. The same conditions as the labels in UpdateTask decide which
   // action it is.
-  if(step.action==TutorAction.Add&&node==null){AddBlock();return;}if(step.action==TutorAction.Type&&node!=null&&string.IsNullOrWhiteSpace(node.Text)&&!session.Drafts.Any(d=>d.Node==node.Id&&!string.IsNullOrWhiteSpace(d.Text))){canvas.SelectNode(node.Id);ShowEditor();expression.Focus();return;}if(step.action==TutorAction.Connect&&Tutor.Outgoing(session.Document,step.a,step.branch)==null){Connect();return;}}
+  if(step.action==Tutor.Add&&node==null){AddBlock();return;}if(step.action==Tutor.Write&&node!=null&&string.IsNullOrWhiteSpace(node.Text)&&!session.Drafts.Any(d=>d.Node==node.Id&&!string.IsNullOrWhiteSpace(d.Text))){canvas.SelectNode(node.Id);ShowEditor();expression.Focus();return;}if(step.action==Tutor.ConnectAction&&Tutor.Outgoing(session.Document,step.a,step.branch)==null){Connect();return;}}
  CheckCurrent();}
 private void CheckCurrent(){
  if(checking||session==null||!working){finalRequested=false;return;}
@@ -353,7 +353,7 @@ private void Correct(){if(feedback==null)return;string node=feedback.NodeId;feed
  // When the feedback node has a different shape from the lesson part, correcting starts with a
  // shape change rather than a text edit.
  if(node!=null&&lesson!=null&&Tutor.Find(session.Document,node)!=null&&lesson.Part(node)!=null&&(int)Tutor.Find(session.Document,node).Kind!=lesson.Part(node).kind){ChangeKind();return;}
- if(lesson!=null&&session.Step<lesson.steps.Length){TutorStep step=lesson.steps[session.Step];FlowNode current=Tutor.Find(session.Document,step.node);if(step.action==TutorAction.Add){if(current==null)AddBlock();else ChangeKind();return;}if(step.action==TutorAction.Connect){Connect();return;}}ShowEditor();UpdateTask();
+ if(lesson!=null&&session.Step<lesson.steps.Length){TutorStep step=lesson.steps[session.Step];FlowNode current=Tutor.Find(session.Document,step.node);if(step.action==Tutor.Add){if(current==null)AddBlock();else ChangeKind();return;}if(step.action==Tutor.ConnectAction){Connect();return;}}ShowEditor();UpdateTask();
  if(runtimeValue!=null)runtimeValue.Focus();else if(expression!=null){expression.Focus();expression.SelectAll();}}
 private void AddBlock(){
  if(checking)return;
@@ -585,7 +585,7 @@ private void ArrangeDesktopHeader()
     if(desktopHeading==null||desktopHeading.Parent==null||finishTrial==null)return;
     // The margin scales with DPI but never drops below 18. For example, at a scale of 1.5 it is
     // round(33) = 33.
-    var header=desktopHeading.Parent;int margin=Math.Max(18,(int)Math.Round(22*header.DpiScale()));
+    var header=desktopHeading.Parent;int margin=Math.Max(18,(int)Math.Round(22*NativeTheme.DpiScale(this)));
     finishTrial.Left=header.ClientSize.Width-finishTrial.Width-margin;
     navigation.Left=header.ClientSize.Width-navigation.PreferredSize.Width-margin;
     // The heading is narrowed up to whichever control sits at the right: the trial button in trial

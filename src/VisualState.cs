@@ -1,0 +1,9 @@
+namespace Drasaza {
+    /// <summary>
+    /// Bits of a node visual's State: the canvas combines them into an int and repaints a node
+    /// whenever the combination changes.
+    /// </summary>
+    internal static class VisualState {
+        internal const int Selected = 1, Current = 2, Issue = 4, Hover = 8, Ports = 16, Landing = 32;
+    }
+}
