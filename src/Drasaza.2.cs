@@ -29,6 +29,8 @@ internal sealed class HomeScreen : Panel {
     internal readonly HomeActionRow Workshop;
     internal readonly HomeActionRow Glossary;
     internal readonly HomeActionRow Advanced;
+    private readonly Action<string> openRecent;
+    private HomeActionRow[] recent = new HomeActionRow[0];
     private readonly Label workHeading = Ui.Label("I tuoi lavori", 16F, bold: true);
     private readonly Label exploreHeading = Ui.Label("Esplora e consulta", 16F, bold: true);
     private readonly Label offline = Ui.Label("Funziona offline · Salva i progetti sul computer o esportali per portarli con te.", 9F, Ui.Muted);
@@ -36,7 +38,8 @@ internal sealed class HomeScreen : Panel {
     private bool arranging;
     private float scale = 1F;
     internal HomeScreen(Action learning, Action resumeLesson, Action newProject, Action resumeDocument,
-        Action openProject, Action workshop, Action glossary, Action advanced, Action appearance) {
+        Action openProject, Action<string> openRecent, Action workshop, Action glossary, Action advanced, Action appearance) {
+        this.openRecent = openRecent;
         // The Tag names the palette role of the surface.
         BackColor = Ui.Paper; Tag = "paper"; TabStop = false;
         SetStyle(ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
@@ -68,7 +71,7 @@ internal sealed class HomeScreen : Panel {
         row.Click += delegate { click(); };
         return row;
     }
-    internal void SetState(int completed, string resumeLessonTitle, string documentTitle, int blocks, bool unsaved) {
+    internal void SetState(int completed, string resumeLessonTitle, string documentTitle, int blocks, bool unsaved, string[] recentPaths) {
         // The lesson count of 24 is fixed in these strings; zero completed shows the starting text
         // instead of "0 di 24".
         progress.Text = completed == 0 ? "24 lezioni · Si parte da zero" : completed + " di 24 lezioni completate";
@@ -78,6 +81,11 @@ internal sealed class HomeScreen : Panel {
         // A count of exactly 1 takes the singular "blocco"; any other count, including 0, takes
         // "blocchi".
         DocumentResume.Detail = documentTitle + " · " + blocks + (blocks == 1 ? " blocco" : " blocchi") + (unsaved ? " · modifiche da salvare" : "");
+        // Each recent project becomes a row under "I tuoi lavori", after Apri un progetto in
+        // reading and tab order; a click hands its path to the open-recent callback.
+        foreach (HomeActionRow row in recent) { Controls.Remove(row); row.Dispose(); }
+        recent = Array.ConvertAll(recentPaths, path => Row(System.IO.Path.GetFileName(path), System.IO.Path.GetDirectoryName(path), true, () => openRecent(path)));
+        foreach (HomeActionRow row in recent) { row.TabIndex = 4; Controls.Add(row); }
         // Text changes alter wrapped heights, so layout must run again before repainting.
         PerformLayout(); Invalidate(true);
     }
@@ -157,6 +165,7 @@ internal sealed class HomeScreen : Panel {
             int left = LabelAt(workHeading, 0, y, resourceWidth) + S(10);
             left = RowAt(DocumentResume, 0, left, resourceWidth);
             left = RowAt(OpenProject, 0, left, resourceWidth);
+            foreach (HomeActionRow row in recent) left = RowAt(row, 0, left, resourceWidth);
             // In two columns the explore block starts level with the work heading; in one column
             // it follows the last work row.
             int right = LabelAt(exploreHeading, resourceX, Columns ? y : left + S(16), resourceWidth) + S(10);

@@ -109,7 +109,7 @@ namespace Drasaza {
         private readonly LearningStore learningStore = new LearningStore();
         private TableLayoutPanel shell, editorBody;
         private Panel commandHost, workspaceHost, homePanel;
-        private FlowchartHome homeScreen;
+        private HomeScreen homeScreen;
         private Panel homeFrame;
         private string homeLessonToResume;
         private bool arrangingHome;
@@ -162,7 +162,7 @@ namespace Drasaza {
 
         private void RenameDocumentVariable() {
             CommitInspector();
-            string[] names = TutorVariables.Names(Document, includeBuiltIns: false).OrderBy(x => x).ToArray();
+            string[] names = TutorVariables.Names(Document).OrderBy(x => x).ToArray();
             if (names.Length == 0) { SetStatus("Non ci sono ancora variabili. Aggiungi un Input o un'Operazione."); return; }
             string oldName = TutorChoiceDialog.Choose(this, "Quale variabile vuoi rinominare?", names,
                 n => n, n => "Aggiorna gli usi del nome. Il testo tra virgolette resta invariato. Ctrl+Z annulla tutto.");
@@ -687,9 +687,10 @@ namespace Drasaza {
                 Name = "HomeScroll", AccessibleName = "Pagina iniziale di Drasaza"
             };
             workspaceHost.Controls.Add(homePanel);
-            homeScreen = new FlowchartHome(NewDocument, OpenDocument, ShowPseudocode, EnterEditor, path => {
+            homeScreen = new HomeScreen(ShowLearning, ResumeHomeLesson, NewDocument, EnterEditor, OpenDocument, path => {
                 if (ConfirmDiscard()) LoadPath(path);
-            }, () => Ui.SetDarkMode(!Ui.IsDark, remember: true));
+            }, () => ShowLearningPage(dialog => dialog.OpenWorkshop()), () => TutorDialog.ShowGlossary(this), ShowLegacyLearning,
+                () => Ui.SetDarkMode(!Ui.IsDark, remember: true));
             homeFrame = new Panel { Dock = DockStyle.Top, BackColor = Ui.Paper, Tag = "paper", Margin = Padding.Empty };
             homePanel.Controls.Add(homeFrame);
             homeScreen.Name = "HomeContent";
@@ -722,7 +723,12 @@ namespace Drasaza {
 
         private void RefreshHomeState() {
             if (homeScreen == null) return;
-            homeScreen.SetState(Document == null ? "Il tuo foglio" : Document.Title,
+            // The lesson to resume is TutorDialog's first recommendation: the most recently touched
+            // unfinished lesson that shows work. Without one the resume row stays hidden.
+            TutorStore tutor = new TutorStore();
+            TutorLesson resume = Tutor.Lessons.Where(l => tutor.Peek(l.id) is TutorSession s && !s.Completed && (s.Step > 0 || s.Drafts.Count > 0 || s.Document.Nodes.Count != l.Seed().Nodes.Count)).OrderByDescending(l => tutor.LastTouched(l.id)).FirstOrDefault();
+            homeLessonToResume = resume?.id;
+            homeScreen.SetState(tutor.CompletedCount(), resume?.title, Document == null ? "Il tuo foglio" : Document.Title,
                 Document == null ? 0 : Document.Nodes.Count, dirty, RecentProjects.Read());
             homeScreen.RefreshPalette();
             LayoutHome();
@@ -835,7 +841,7 @@ namespace Drasaza {
                 button.AccessibleDescription = "Trascina sulla freccia per creare e collegare. Un clic aggiunge una casella scollegata.";
                 tips.SetToolTip(button, button.AccessibleDescription);
                 Canvas.WirePalette(button, kind, () => { CommitInspector(); Canvas.AddLooseNode(kind); tabs.SelectedTab = blockTab; }, CommitInspector,
-                    promptForInput: kind == NodeKind.Input && !IoInstruction.Separate);
+                    chooseIo: kind == NodeKind.Input && !IoInstruction.Separate);
                 palette.Controls.Add(button);
             }
             // Separate I/O adds a sixth block button, 65 px tall, so everything below moves down
@@ -1301,7 +1307,7 @@ namespace Drasaza {
         }
 
         private void ClearValidation() {
-            ((ValidationIssuesView)issuePanel).SetIssues(null, complete: false);
+            ((ValidationIssuesView)issuePanel).SetIssues(null, completed: false);
             verifySummary.Text = "Controlla il diagramma";
             verifySummary.ForeColor = Ui.Ink;
             verifyIntro.Text = "La verifica controlla struttura, espressioni e variabili. Prova dati confronta anche i risultati.";
@@ -1312,7 +1318,7 @@ namespace Drasaza {
             verifySummary.Text = errors == 0 ? "Pronto per la prova" : errors + " " + (errors == 1 ? "errore da correggere" : "errori da correggere");
             verifySummary.ForeColor = errors == 0 ? Ui.Green : Ui.Red;
             verifyIntro.Text = errors == 0 ? "Struttura e sintassi: nessun errore. " + (warnings > 0 ? warnings + " avvisi da valutare. " : "") + "Esegui l'algoritmo con i tuoi dati." : "Clicca una segnalazione per raggiungere il blocco. Correggi il problema e premi Ricontrolla.";
-            ((ValidationIssuesView)issuePanel).SetIssues(issues, complete: true);
+            ((ValidationIssuesView)issuePanel).SetIssues(issues, completed: true);
         }
 
         /// <summary>
