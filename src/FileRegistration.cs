@@ -38,7 +38,7 @@ namespace Drasaza
             RegisterAt(Registry.CurrentUser, "Software\\Classes", "Software\\Drasaza", exe, icon);
             // Notifies the shell after the registry writes so that Explorer picks up the new
             // handlers.
-            SHChangeNotify(0x08000000, 0, System.IntPtr.Zero, System.IntPtr.Zero);
+            if (NativeTheme.IsWindows) SHChangeNotify(0x08000000, 0, System.IntPtr.Zero, System.IntPtr.Zero);
         }
 
         internal static void RegisterAt(RegistryKey root, string classes, string application, string exe, string icon)
@@ -81,7 +81,7 @@ namespace Drasaza
         internal static void Unregister()
         {
             UnregisterAt(Registry.CurrentUser, "Software\\Classes", "Software\\Drasaza", InstalledExe);
-            SHChangeNotify(0x08000000, 0, System.IntPtr.Zero, System.IntPtr.Zero);
+            if (NativeTheme.IsWindows) SHChangeNotify(0x08000000, 0, System.IntPtr.Zero, System.IntPtr.Zero);
         }
 
         internal static void UnregisterAt(RegistryKey root, string classes, string application, string exe)
