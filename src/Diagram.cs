@@ -11,7 +11,7 @@ namespace Drasaza
     public sealed class Diagram
     {
         [DataMember] public int Version = 1;
-        [DataMember] public string Title;
+        [DataMember] public string Title = "Senza titolo";
         [DataMember] public List<FlowNode> Nodes = new List<FlowNode>();
         [DataMember] public List<FlowEdge> Edges = new List<FlowEdge>();
     }

@@ -83,7 +83,9 @@ internal sealed class HomeScreen : Panel {
         DocumentResume.Detail = documentTitle + " · " + blocks + (blocks == 1 ? " blocco" : " blocchi") + (unsaved ? " · modifiche da salvare" : "");
         // Each recent project becomes a row under "I tuoi lavori", after Apri un progetto in
         // reading and tab order; a click hands its path to the open-recent callback.
-        foreach (HomeActionRow row in recent) { Controls.Remove(row); row.Dispose(); }
+        // Each Remove lays the rows out again, so none is disposed until all are removed.
+        foreach (HomeActionRow row in recent) Controls.Remove(row);
+        foreach (HomeActionRow row in recent) row.Dispose();
         recent = Array.ConvertAll(recentPaths, path => Row(System.IO.Path.GetFileName(path), System.IO.Path.GetDirectoryName(path), true, () => openRecent(path)));
         foreach (HomeActionRow row in recent) { row.TabIndex = 4; Controls.Add(row); }
         // Text changes alter wrapped heights, so layout must run again before repainting.

@@ -186,7 +186,8 @@ namespace Drasaza
 					if (dragged || e.Button != MouseButtons.Left || Math.Abs(e.X - down.X) + Math.Abs(e.Y - down.Y) < SystemInformation.DragSize.Width) return;
 					// The menu is hidden before DoDragDrop, which blocks until the drop ends, so
 					// the menu is not left open over the drop target.
-					dragged = true; Hide();
+					// Mono's Hide raises no Closed event, so there Close ends the pending connection.
+					dragged = true; if (NativeTheme.IsWindows) Hide(); else Close();
 					// When Input and Output are merged, the Input row carries a flag so the
 					// dropped block is treated as the combined Input / Output block.
 					DoDragDrop(new FlowCanvas.PaletteBlock(kind, kind == NodeKind.Input && !IoInstruction.Separate), DragDropEffects.Copy);
@@ -212,8 +213,8 @@ namespace Drasaza
 		{
 			// The disconnect entry, and the header's "Modifica" title, appear only when the owner
 			// is a FlowCanvas that reports an existing connection.
-			_disconnect.Visible = owner is FlowCanvas && ((FlowCanvas)owner).HasConnectionToDisconnect;
-			_header.ExistingConnection = _disconnect.Visible; _header.Branch = branch; _header.BranchLabel = null;
+			_header.ExistingConnection = _disconnect.Visible = owner is FlowCanvas && ((FlowCanvas)owner).HasConnectionToDisconnect;
+			_header.Branch = branch; _header.BranchLabel = null;
 			var canvas = owner as FlowCanvas;
 			// The branch label is taken from the node whose Id matches the connection source. If
 			// no node matches, the header falls back to "Sì" or "No".
@@ -297,7 +298,7 @@ namespace Drasaza
 
 			protected override void OnPaint(PaintEventArgs e)
 			{
-				e.Graphics.Clear(Ui.Surface);
+				using (Brush surface = new SolidBrush(Ui.Surface)) e.Graphics.FillRectangle(surface, 0, 0, Width, Height);
 				e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
 				using (var panel = Ui.Rounded(new RectangleF(_scale, _scale, Width - 3f * _scale, Height - 6f * _scale), 10f * _scale))
 				using (Brush brush = new SolidBrush(Ui.Raised)) e.Graphics.FillPath(brush, panel);
@@ -328,7 +329,7 @@ namespace Drasaza
 
 			protected override void OnPaint(PaintEventArgs e)
 			{
-				Graphics graphics = e.Graphics; graphics.Clear(Ui.Surface); graphics.SmoothingMode = SmoothingMode.AntiAlias;
+				Graphics graphics = e.Graphics; using (Brush surface = new SolidBrush(Ui.Surface)) graphics.FillRectangle(surface, 0, 0, Width, Height); graphics.SmoothingMode = SmoothingMode.AntiAlias;
 				RectangleF button = new RectangleF(_scale, 7f * _scale, Width - 3f * _scale, Height - 9f * _scale);
 				using (GraphicsPath path = Ui.Rounded(button, 9f * _scale)) using (Brush bg = new SolidBrush(Selected ? Ui.Hover : Ui.Raised)) graphics.FillPath(bg, path);
 				Color color = Selected ? Ui.Ink : Ui.Muted;
@@ -367,7 +368,7 @@ namespace Drasaza
 
 			protected override void OnPaint(PaintEventArgs e)
 			{
-				e.Graphics.Clear(Ui.Surface);
+				using (Brush surface = new SolidBrush(Ui.Surface)) e.Graphics.FillRectangle(surface, 0, 0, Width, Height);
 				e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
 				if (Selected)
 				{

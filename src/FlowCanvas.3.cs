@@ -394,8 +394,9 @@ namespace Drasaza
             {
                 PointF center = new PointF(bounds.Left + bounds.Width / 2, bounds.Top + bounds.Height / 2);
                 // At full lift the block rises 10 screen pixels, tilts 3 degrees and grows by 3.5%
-                // around its centre. Dividing by _zoom keeps the rise constant on screen.
-                g.TranslateTransform(center.X, center.Y - 10 * level / _zoom); g.RotateTransform(-3 * level); g.ScaleTransform(1 + .035f * level, 1 + .035f * level); g.TranslateTransform(-center.X, -center.Y);
+                // around its centre. Dividing by _zoom keeps the rise constant on screen. The tilt is
+                // left out under Mono, where libgdiplus can stop drawing the rest of a tilted frame.
+                g.TranslateTransform(center.X, center.Y - 10 * level / _zoom); if (NativeTheme.IsWindows) g.RotateTransform(-3 * level); g.ScaleTransform(1 + .035f * level, 1 + .035f * level); g.TranslateTransform(-center.X, -center.Y);
                 using (GraphicsPath shadow = NodeShape(node.Kind, new RectangleF(bounds.X + 3, bounds.Y + 9, bounds.Width, bounds.Height))) using (var s = new SolidBrush(Color.FromArgb((int)(40 * Math.Max(0, Math.Min(1, level))), 0, 0, 0))) g.FillPath(s, shadow);
             }
             return state;

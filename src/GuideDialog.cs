@@ -99,7 +99,7 @@ namespace Drasaza
             // headings are styled again.
             text.SelectAll();
             text.SelectionColor = Ui.Ink;
-            using (System.Drawing.Font boldFont = Ui.Font(11.0f, System.Drawing.FontStyle.Bold))
+            System.Drawing.Font boldFont = Ui.Font(11.0f, System.Drawing.FontStyle.Bold); text.Disposed += delegate { boldFont.Dispose(); };
                 foreach (Tuple<int, int> heading in headings)
                 {
                     text.Select(heading.Item1, heading.Item2);

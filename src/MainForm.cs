@@ -304,7 +304,8 @@ namespace Drasaza {
         }
 
         private static void WriteRuntimeClipboard(string text) {
-            var data = new DataObject(); data.SetData(DataFormats.UnicodeText, false, text);
+            // Mono serializes text stored without autoConvert, so off Windows it is converted.
+            var data = new DataObject(); data.SetData(DataFormats.UnicodeText, !NativeTheme.IsWindows, text);
             // copy: true keeps the data after the app exits. The clipboard is retried 5 times, 40
             // ms apart, when it is busy.
             Clipboard.SetDataObject(data, copy: true, retryTimes: 5, retryDelay: 40);
@@ -370,7 +371,7 @@ namespace Drasaza {
             if (!runtimeDeckReady) return;
             runtimePanel.SuspendLayout();
             int width = Math.Max(220, runtimePanel.ClientSize.Width - S(24)), inner = width - S(28), gap = S(12);
-            int y = S(12);
+            int y = S(12) + runtimePanel.AutoScrollPosition.Y;
             runtimeStatusCard.SetBounds(S(12), y, width, S(142));
             runtimeTitle.SetBounds(S(16), S(15), inner, S(32));
             stepLabel.SetBounds(S(17), S(51), inner, S(22));
@@ -428,7 +429,7 @@ namespace Drasaza {
             locateButton.SetBounds(S(12), y, width, S(36));
             locateButton.Enabled = Runner != null;
             y += S(50);
-            runtimePanel.AutoScrollMinSize = new Size(0, y);
+            runtimePanel.AutoScrollMinSize = new Size(0, y - runtimePanel.AutoScrollPosition.Y);
             bool running = runTimer.Enabled;
             runtimePlay.Visible = !running;
             pauseButton.Visible = running;
@@ -924,7 +925,6 @@ namespace Drasaza {
             Panel action = new Panel { Dock = DockStyle.Bottom, Height = 51 };
             var verifyAgain = Ui.Button("Ricontrolla", 272, () => Verify(true), true); verifyAgain.SetBounds(18, 7, 272, 35); action.Controls.Add(verifyAgain);
             page.Controls.Add(action);
-            action.BringToFront();
         }
 
         private void BuildRuntime() {

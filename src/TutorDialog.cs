@@ -176,8 +176,8 @@ private void Changed(){revision++;verifiedRunPending=fastRun=false;runner=null;f
 /// Demonstrated is carried over from the state being left, so undo never hides a run the student
 /// already completed. Redo does the same below.
 /// </summary>
-private void Undo(){if(undo.Count==0)return;StashDraft();redo.Push(TutorStore.Copy(session));bool proven=session.Demonstrated;session=undo.Pop();session.Demonstrated|=proven;Changed();}
-private void Redo(){if(redo.Count==0)return;StashDraft();undo.Push(TutorStore.Copy(session));bool proven=session.Demonstrated;session=redo.Pop();session.Demonstrated|=proven;Changed();}
+private void Undo(){if(undo.Count==0)return;StashDraft();redo.Push(TutorStore.Copy(session));bool proven=session.Demonstrated;session=undo.Pop();session.Demonstrated|=proven;editingId=null;Changed();}
+private void Redo(){if(redo.Count==0)return;StashDraft();undo.Push(TutorStore.Copy(session));bool proven=session.Demonstrated;session=redo.Pop();session.Demonstrated|=proven;editingId=null;Changed();}
 
 /// <summary>
 /// A success after an earlier save failure replaces the failure message.
@@ -685,7 +685,7 @@ private void UpdateDesktopResult()
 private void EditTerminalLabel(FlowNode node){
  // A blank label cannot be confirmed. Accepted text is trimmed and goes through the normal undo
  // and save path.
- using(var dialog=new Form{Text="Etichetta della casella",Size=new Size(480,220),StartPosition=FormStartPosition.CenterParent,Padding=new Padding(20),Font=Ui.Font(9.5f)}){var input=Ui.TextBox(false);input.Text=node.Text;input.MaxLength=128;input.Dock=DockStyle.Top;dialog.Controls.Add(input);var ok=Ui.Button("Salva etichetta",180,()=>{if(!string.IsNullOrWhiteSpace(input.Text))dialog.DialogResult=DialogResult.OK;},true);ok.Dock=DockStyle.Bottom;dialog.Controls.Add(ok);dialog.AcceptButton=ok;Ui.ApplyTheme(dialog);if(dialog.ShowDialog(this)==DialogResult.OK){Before(null);node.Text=input.Text.Trim();Changed();}}}
+ using(var dialog=new Form{Text="Etichetta della casella",Size=new Size(480,220),StartPosition=FormStartPosition.CenterParent,Padding=new Padding(20),Font=Ui.Font(9.5f)}){var input=Ui.TextBox(false);input.Text=node.Text;input.MaxLength=128;input.Dock=DockStyle.Top;dialog.Controls.Add(input);var ok=Ui.Button("Salva etichetta",180,()=>{if(!string.IsNullOrWhiteSpace(input.Text))dialog.DialogResult=DialogResult.OK;else input.Focus();},true);ok.Dock=DockStyle.Bottom;dialog.Controls.Add(ok);dialog.AcceptButton=ok;Ui.ApplyTheme(dialog);if(dialog.ShowDialog(this)==DialogResult.OK){Before(null);node.Text=input.Text.Trim();Changed();}}}
 internal Diagram EditorDocument{get;private set;}
 private void SyncTrialMode(bool trial)
 {

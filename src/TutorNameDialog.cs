@@ -13,7 +13,7 @@ internal static class TutorNameDialog {
   var input=Ui.TextBox(false);input.Name="TutorNewVariableName";input.Text=current;input.MaxLength=64;input.Dock=DockStyle.Top;input.Height=30;
   // The trimmed text must pass ExpressionLanguage.Identifier; otherwise the description is
   // replaced with the error hint and the dialog stays open.
-  var ok=Ui.Button("Rinomina",180,()=>{if(ExpressionLanguage.Identifier(input.Text.Trim()))dialog.DialogResult=DialogResult.OK;else{description.Text="Il nome non è valido. Evita spazi, trattini, cifre iniziali e parole riservate come vero, falso, and, or, not.";}},true);ok.Dock=DockStyle.Bottom;ok.Height=40;
+  var ok=Ui.Button("Rinomina",180,()=>{if(ExpressionLanguage.Identifier(input.Text.Trim()))dialog.DialogResult=DialogResult.OK;else{description.Text="Il nome non è valido. Evita spazi, trattini, cifre iniziali e parole riservate come vero, falso, and, or, not.";input.Focus();}},true);ok.Dock=DockStyle.Bottom;ok.Height=40;
   // Returns the trimmed name on OK and null on cancel or close; the current name is preselected so
   // typing replaces it.
   dialog.Controls.Add(input);dialog.Controls.Add(description);dialog.Controls.Add(ok);dialog.AcceptButton=ok;Ui.ApplyTheme(dialog);dialog.Shown+=(_,_)=>{input.Focus();input.SelectAll();};return dialog.ShowDialog(owner)==DialogResult.OK?input.Text.Trim():null;

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Drasaza.Tests
+{
+    public class EditorWindowTests
+    {
+        public EditorWindowTests()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("DRASAZA_DATA_DIR", folder);
+        }
+
+        private static void OnWindowThread(Action body)
+        {
+            Exception failure = null;
+            var thread = new Thread(() => { try { body(); } catch (Exception ex) { failure = ex; } });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (failure != null) throw new Exception(failure.ToString());
+        }
+
+        private static IEnumerable<Control> All(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        // Showing the guide styles its headings again; the bold font of the first pass was
+        // disposed while the text box still held it.
+        [Fact]
+        public void GuideShowsBoldHeadingsAndRestylesThemOnATheme()
+        {
+            OnWindowThread(() =>
+            {
+                using (var guide = new GuideDialog())
+                {
+                    guide.Show();
+                    Ui.SetDarkMode(!Ui.IsDark);
+                    Ui.SetDarkMode(!Ui.IsDark);
+                    var text = All(guide).OfType<RichTextBox>().Single();
+                    text.Select(text.Find("I BLOCCHI", RichTextBoxFinds.MatchCase), 3);
+                    Assert.True(text.SelectionFont.Bold);
+                }
+            });
+        }
+
+        [Fact]
+        public void CopiedRunOutputIsReadBackAsPlainText()
+        {
+            OnWindowThread(() =>
+            {
+                using (var form = new MainForm(null, true))
+                {
+                    string output = "3" + Environment.NewLine + "Via!";
+                    form.RuntimeClipboardWrite(output);
+                    Assert.Equal(output, Clipboard.GetText());
+                }
+            });
+        }
+
+        [Fact]
+        public void RunPanelKeepsItsCardsInPlaceWhenItRefreshesScrolled()
+        {
+            OnWindowThread(() =>
+            {
+                using (var form = new MainForm(null, true))
+                {
+                    form.Show();
+                    form.Size = new Size(form.Width, 600);
+                    form.SetDocument(Examples.All()[2], null, false);
+                    form.EnterEditor();
+                    form.SingleStep();
+                    var panel = (Panel)typeof(MainForm).GetField("runtimePanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    Control card = panel.Controls[0];
+                    int top = card.Top;
+                    panel.AutoScrollPosition = new Point(0, 100);
+                    Assert.True(panel.AutoScrollPosition.Y < 0);
+                    // The second step waits for input: the run panel is laid out again while scrolled.
+                    form.SingleStep();
+                    Assert.Equal(top, card.Top - panel.AutoScrollPosition.Y);
+                }
+            });
+        }
+
+        [Fact]
+        public void VerifyListEndsAboveTheRecheckBar()
+        {
+            OnWindowThread(() =>
+            {
+                using (var form = new MainForm(null, true))
+                {
+                    form.Show();
+                    form.SetDocument(Examples.All()[4], null, false);
+                    form.EnterEditor();
+                    Assert.False(form.Verify(true));
+                    var issues = All(form).OfType<ValidationIssuesView>().Single();
+                    Control bar = issues.Parent.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Bottom);
+                    Assert.True(issues.Bottom <= bar.Top);
+                }
+            });
+        }
+    }
+}
