@@ -7,30 +7,13 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Drasaza.Tests.Windows;
 
 namespace Drasaza.Tests
 {
     public class EditorWindowTests
     {
-        public EditorWindowTests()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("DRASAZA_DATA_DIR", folder);
-        }
-
-        private static void OnWindowThread(Action body)
-        {
-            Exception failure = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception ex) { failure = ex; } });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (failure != null) throw new Exception(failure.ToString());
-        }
-
-        private static IEnumerable<Control> All(Control parent) =>
-            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        public EditorWindowTests() { DataFolder(); }
 
         // Showing the guide styles its headings again; the bold font of the first pass was
         // disposed while the text box still held it.

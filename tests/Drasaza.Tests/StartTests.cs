@@ -6,35 +6,19 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Drasaza.Tests.Windows;
 
 namespace Drasaza.Tests
 {
     public class StartTests
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-
-        public StartTests()
-        {
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("DRASAZA_DATA_DIR", folder);
-        }
+        private readonly string folder = DataFolder();
 
         private string Saved(string name, Diagram d)
         {
             string path = Path.Combine(folder, name);
             DiagramIO.Save(path, d);
             return path;
-        }
-
-        // Runs the body on its own STA thread, as Main runs, and hands back its failure.
-        private static void OnWindowThread(Action body)
-        {
-            Exception failure = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception ex) { failure = ex; } });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (failure != null) throw new Exception(failure.ToString());
         }
 
         // Answers each window that comes up while the body runs, once it has been shown for a tick:
@@ -60,9 +44,6 @@ namespace Drasaza.Tests
             }
             return seen;
         }
-
-        private static IEnumerable<Control> All(Control parent) =>
-            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         private static string Describe(Form form)
         {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
+using static Drasaza.Tests.Windows;
 
 namespace Drasaza.Tests
 {
@@ -183,9 +184,6 @@ namespace Drasaza.Tests
                 return show();
             }
         }
-
-        private static System.Collections.Generic.IEnumerable<Control> All(Control parent) =>
-            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         [Fact]
         public void MessageDialogReturnsTheAnswerChosen()
