@@ -1153,7 +1153,7 @@ namespace Drasaza {
             if (node != null) {
                 // Unchanged text returns without a snapshot, so committing repeatedly never fills
                 // the undo stack with no-op entries.
-                if (!IoInstruction.Changed(node, expression.Text) && node.Prompt == prompt.Text) return;
+                if (!IoInstruction.Changed(node, expression.Text) && (node.Prompt ?? "") == prompt.Text) return;
                 PrepareMutation();
                 // PrepareMutation runs before the node is changed, so the undo snapshot holds the
                 // old text.
@@ -1177,7 +1177,7 @@ namespace Drasaza {
         private bool InspectorHasChanges() {
             if (loadingInspector || changingDocument || Document == null) return false;
             FlowNode node = Document.Nodes.FirstOrDefault(n => n.Id == editingNodeId);
-            if (node != null) return IoInstruction.Changed(node, expression.Text) || node.Prompt != prompt.Text;
+            if (node != null) return IoInstruction.Changed(node, expression.Text) || (node.Prompt ?? "") != prompt.Text;
             if (!editingTitle) return false;
             string next = string.IsNullOrWhiteSpace(titleEdit.Text) ? "Senza titolo" : titleEdit.Text.Trim();
             return Document.Title != next;

@@ -89,5 +89,32 @@ namespace Drasaza.Tests
                 }
             });
         }
+
+        // Fine has no question (Prompt null) while the question box shows "": selecting it and
+        // clicking the sheet is no edit.
+        [Fact]
+        public void SelectingABlockLeavesANewProjectUnmodified()
+        {
+            OnWindowThread(() =>
+            {
+                using (var form = new MainForm(null, true))
+                {
+                    form.Show();
+                    form.SetDocument(DiagramIO.CreateBlank(), null, false);
+                    form.EnterEditor();
+                    T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    string end = form.Document.Nodes.Single(n => n.Kind == NodeKind.End).Id;
+                    form.Canvas.SelectNode(end);
+                    form.Canvas.SelectNodes(new string[0]);
+                    Assert.False(form.Text.StartsWith("*"));
+                    Assert.Empty(Field<Stack<Diagram>>("undo"));
+                    form.Canvas.SelectNode(end);
+                    Field<TextBox>("expression").Text = "Fine del programma";
+                    form.Canvas.SelectNodes(new string[0]);
+                    Assert.StartsWith("* ", form.Text);
+                    Assert.Single(Field<Stack<Diagram>>("undo"));
+                }
+            });
+        }
     }
 }
