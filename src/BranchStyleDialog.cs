@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
@@ -31,7 +30,6 @@ namespace Drasaza
 
         internal BranchStyleDialog(FlowNode decision)
         {
-            if (decision == null) throw new ArgumentNullException("decision");
             TrueLabel = decision.GetBranchLabel("true");
             FalseLabel = decision.GetBranchLabel("false");
             TrueColor = decision.GetBranchColor("true");
@@ -84,16 +82,6 @@ namespace Drasaza
             TableLayoutPanel buttons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
             buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100.0f));
             buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 240.0f));
-            FlowButton reset = Ui.Button("Predefiniti", 118, delegate
-            {
-                trueLabel.Text = defaults.GetBranchLabel("true");
-                falseLabel.Text = defaults.GetBranchLabel("false");
-                trueColor.Text = defaults.GetBranchColor("true");
-                falseColor.Text = defaults.GetBranchColor("false");
-            }, false);
-            reset.Name = "BranchDefaults";
-            reset.Margin = Padding.Empty;
-            buttons.Controls.Add(reset, 0, 0);
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Margin = Padding.Empty };
             FlowButton apply = Ui.Button("Applica", 118, Accept, true);
             apply.Name = "BranchApply";
@@ -177,11 +165,6 @@ namespace Drasaza
         private void Accept()
         {
             string yes = trueLabel.Text.Trim(), no = falseLabel.Text.Trim();
-            if (yes.Length > MaxLabel || no.Length > MaxLabel)
-            {
-                error.Text = "Ogni etichetta può avere al massimo " + MaxLabel + " caratteri.";
-                return;
-            }
             Color? yesColor = Parse(trueColor.Text), noColor = Parse(falseColor.Text);
             if (yesColor == null || noColor == null)
             {

@@ -32,7 +32,6 @@ namespace Drasaza
 
         internal static PdfExportPlan GetPdfPlan(FlowCanvas canvas, bool multipage)
         {
-            if (canvas == null) throw new ArgumentNullException("canvas");
             if (canvas.Diagram == null || canvas.Diagram.Nodes == null || canvas.Diagram.Nodes.Count == 0)
                 return new PdfExportPlan
                 {
@@ -88,7 +87,6 @@ namespace Drasaza
 
         internal static void ExportPdf(FlowCanvas canvas, string path, bool multipage)
         {
-            if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Scegli un file PDF.", "path");
             PdfExportPlan plan = GetPdfPlan(canvas, multipage);
             if (!plan.CanExport) throw new InvalidOperationException(plan.Problem);
             RectangleF world = plan.WorldBounds;
@@ -319,8 +317,6 @@ namespace Drasaza
         /// </summary>
         internal static void ExportSvg(FlowCanvas canvas, string path)
         {
-            if (canvas == null) throw new ArgumentNullException("canvas");
-            if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Scegli un file SVG.", "path");
             Diagram diagram = canvas.Diagram;
             if (diagram == null || diagram.Nodes.Count == 0) throw new InvalidOperationException("Aggiungi almeno un blocco prima di esportare.");
             RectangleF bounds = canvas.GetExportContentBounds();
@@ -576,7 +572,6 @@ namespace Drasaza
 
         internal static void ExportPng(FlowCanvas canvas, string path)
         {
-            if (canvas == null) throw new ArgumentNullException("canvas");
             canvas.ExportPng(path);
         }
     }

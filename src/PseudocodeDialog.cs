@@ -20,7 +20,6 @@ namespace Drasaza
 
         internal PseudocodeDialog(Diagram document, string draft, Action<Diagram> generated, Action<string> draftChanged)
         {
-            if (generated == null) throw new ArgumentNullException("generated");
             this.generated = generated;
             this.draftChanged = draftChanged;
             SuspendLayout();

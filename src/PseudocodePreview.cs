@@ -19,7 +19,6 @@ namespace Drasaza
 
         internal PseudocodePreview(Func<Diagram> source)
         {
-            if (source == null) throw new ArgumentNullException("source");
             this.source = source;
             Name = "PseudocodePreview";
             Dock = DockStyle.Fill;

@@ -41,7 +41,6 @@ namespace Drasaza
 
         internal TestDialog(Diagram document)
         {
-            if (document == null) throw new ArgumentNullException("document");
             this.document = document;
             SuspendLayout();
             Text = "Prova dati — Drasaza";

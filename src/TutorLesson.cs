@@ -6,7 +6,6 @@ namespace Drasaza
     /// <summary>
     /// One lesson of the course in "Drasaza.Tutor.curriculum.json". unit is "f01".."f06";
     /// assessment is "message", "labels" or absent; variables are "name|description|contract".
-    /// Arrays missing from the file read as empty.
     /// </summary>
     [DataContract]
     internal sealed class TutorLesson
@@ -29,15 +28,6 @@ namespace Drasaza
         [DataMember] public TutorLink[] edges = new TutorLink[0];
         [DataMember] public TutorStep[] steps = new TutorStep[0];
         [DataMember] public TutorTrial[] trials = new TutorTrial[0];
-
-        // The serializer skips constructors and initializers, so absent arrays are filled here.
-        [OnDeserialized]
-        private void Normalize(StreamingContext context)
-        {
-            skills = skills ?? new string[0]; terms = terms ?? new string[0]; variables = variables ?? new string[0];
-            nodes = nodes ?? new TutorPart[0]; edges = edges ?? new TutorLink[0];
-            steps = steps ?? new TutorStep[0]; trials = trials ?? new TutorTrial[0];
-        }
 
         internal TutorPart Part(string id) { return nodes.FirstOrDefault(p => p.id == id); }
 

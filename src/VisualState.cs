@@ -4,6 +4,6 @@ namespace Drasaza {
     /// whenever the combination changes.
     /// </summary>
     internal static class VisualState {
-        internal const int Selected = 1, Current = 2, Issue = 4, Hover = 8, Ports = 16, Landing = 32;
+        internal const int Selected = 1, Landing = 32;
     }
 }

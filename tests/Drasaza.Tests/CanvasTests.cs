@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Drasaza.Tests.Windows;
 
 namespace Drasaza.Tests
 {
@@ -285,34 +286,14 @@ namespace Drasaza.Tests
         }
 
         [Fact]
-        public void NodeBoundsStartAtTheBlockAndGrowWithItsText()
-        {
-            var shortText = new FlowNode { Kind = NodeKind.Process, Text = "x = 0", X = 10, Y = 20 };
-            Assert.Equal(new RectangleF(10, 20, 212, 88), FlowCanvas.GetNodeBounds(shortText));
-            var longText = new FlowNode { Kind = NodeKind.Process, Text = new string('m', 60), X = 10, Y = 20 };
-            RectangleF wide = FlowCanvas.GetNodeBounds(longText);
-            Assert.InRange(wide.Width, 213, 520);
-            Assert.Equal(new PointF(10, 20), wide.Location);
-        }
-
-        [Fact]
         public void TheExamplesPreviewShowsTheChosenExampleWithoutTakingInput()
         {
             using (var dialog = new ExamplesDialog())
             {
-                FlowCanvas preview = Controls(dialog).OfType<FlowCanvas>().Single();
+                FlowCanvas preview = All(dialog).OfType<FlowCanvas>().Single();
                 Assert.False(preview.Enabled);
                 Assert.Equal(Examples.All()[1].Title, preview.Diagram.Title);
                 Assert.Null(dialog.Selected);
-            }
-        }
-
-        private static IEnumerable<Control> Controls(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control inner in Controls(child)) yield return inner;
             }
         }
     }

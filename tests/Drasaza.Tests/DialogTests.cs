@@ -82,10 +82,6 @@ namespace Drasaza.Tests
                 var color = Find<TextBox>(dialog, "BranchFalseColor");
                 var apply = Find<Button>(dialog, "BranchApply");
                 Assert.Equal("Positivo", label.Text);
-                label.Text = new string('x', 61);
-                apply.PerformClick();
-                Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
-                Assert.Contains("60", Find<Label>(dialog, "BranchError").Text);
                 label.Text = " ";
                 color.Text = "#12345";
                 apply.PerformClick();

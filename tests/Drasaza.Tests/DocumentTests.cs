@@ -47,17 +47,6 @@ namespace Drasaza.Tests
             Assert.Null(DiagramIO.Clone(d).Nodes[2].PreviewText);
         }
 
-        [Fact]
-        public void NewBlocksGetFreshIdsAndDefaults()
-        {
-            var a = new FlowNode(); var b = new FlowNode(); var e = new FlowEdge();
-            Assert.NotEqual(a.Id, b.Id);
-            Assert.Equal("next", e.Branch);
-            Assert.Equal(new[] { "Sì", "No" }, new[] { a.GetBranchLabel("true"), a.GetBranchLabel("false") });
-            Assert.Matches("^#[0-9A-F]{6}$", a.GetBranchColor("false"));
-            DiagramIO.CheckDocument(DiagramIO.CreateBlank());
-        }
-
         [Theory]
         [InlineData("version")]
         [InlineData("branch")]

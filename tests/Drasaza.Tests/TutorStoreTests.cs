@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization.Json;
-using System.Text;
 using Xunit;
 
 namespace Drasaza.Tests
@@ -69,17 +67,6 @@ namespace Drasaza.Tests
             // Each call is a fresh diagram, since the tutor writes into the one it gets.
             solution.Nodes[1].Text = "altro";
             Assert.Equal("nome", lesson.Solution().Nodes[1].Text);
-        }
-
-        [Fact]
-        public void MissingArraysReadAsEmpty()
-        {
-            T Read<T>(string json) { using (var s = new MemoryStream(Encoding.UTF8.GetBytes(json))) return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(s); }
-            var lesson = Read<TutorLesson[]>("[{\"id\":\"x\",\"trials\":[{\"outputs\":[\"1\"]}]}]")[0];
-            Assert.Empty(lesson.steps); Assert.Empty(lesson.nodes); Assert.Empty(lesson.edges); Assert.Empty(lesson.variables);
-            Assert.Empty(lesson.trials[0].inputs);
-            Assert.Null(lesson.Part("x"));
-            Assert.Empty(Read<TutorGuide>("{}").terms);
         }
     }
 }

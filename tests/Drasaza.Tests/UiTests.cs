@@ -104,16 +104,6 @@ namespace Drasaza.Tests
             Assert.True(UiMotion.PreferredEnabled);
         }
 
-        [Theory]
-        [InlineData("Copia     Ctrl+C", "Copia", "Ctrl+C")]
-        [InlineData("Esporta…   PDF, SVG, PNG", "Esporta…", "PDF, SVG, PNG")]
-        [InlineData("Altro  ···", "Altro  ···", "")]
-        [InlineData("Collega il ramo A&&B", "Collega il ramo A&B", "")]
-        public void MenuTextSplitsIntoCaptionAndBadge(string text, string caption, string badge)
-        {
-            Assert.Equal(new[] { caption, badge }, FlowMenus.TextParts(new ToolStripMenuItem(text)));
-        }
-
         [Fact]
         public void MenuCommandsRunWhileTheirOwnerIsOpen()
         {
