@@ -79,9 +79,6 @@ namespace Drasaza
             layout.Controls.Add(error, 0, 4);
             layout.SetColumnSpan(error, 4);
 
-            TableLayoutPanel buttons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
-            buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100.0f));
-            buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 240.0f));
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Margin = Padding.Empty };
             FlowButton apply = Ui.Button("Applica", 118, Accept, true);
             apply.Name = "BranchApply";
@@ -90,9 +87,8 @@ namespace Drasaza
             cancel.Margin = new Padding(0, 0, 10, 0);
             actions.Controls.Add(apply);
             actions.Controls.Add(cancel);
-            buttons.Controls.Add(actions, 1, 0);
-            layout.Controls.Add(buttons, 0, 5);
-            layout.SetColumnSpan(buttons, 4);
+            layout.Controls.Add(actions, 0, 5);
+            layout.SetColumnSpan(actions, 4);
             AcceptButton = apply;
             CancelButton = cancel;
             Shown += delegate { trueLabel.Focus(); trueLabel.SelectAll(); };
