@@ -61,6 +61,7 @@ internal sealed class HomeScreen : Panel {
         learn.AccessibleName = "Impara passo passo"; create.AccessibleName = "Il tuo foglio libero";
         // Tab order follows reading order: learning card, create card, work rows, explore rows,
         // then the theme toggle last.
+        learn.TabIndex = 1; create.TabIndex = 2;
         LearnButton.TabIndex = 0; LessonResume.TabIndex = 1; NewButton.TabIndex = 2; DocumentResume.TabIndex = 3;
         OpenProject.TabIndex = 4; Workshop.TabIndex = 5; Glossary.TabIndex = 6; Advanced.TabIndex = 7; AppearanceButton.TabIndex = 8;
         RefreshPalette();

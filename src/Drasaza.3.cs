@@ -406,8 +406,8 @@ sealed class BlockKindEventArgs : EventArgs
 			return TutorChoiceDialog.Choose(owner, title, IoInstruction.Separate
 				? new[] { NodeKind.Start, NodeKind.Input, NodeKind.Output, NodeKind.Process, NodeKind.Decision, NodeKind.End }
 				: new[] { NodeKind.Start, NodeKind.Input, NodeKind.Process, NodeKind.Decision, NodeKind.End },
-				k => k == NodeKind.Input ? "Input / Output" : Ui.KindName(k),
-				k => k == NodeKind.Input ? Explanation : TutorDiagnostics.Purpose(k));
+				k => k == NodeKind.Input && !IoInstruction.Separate ? "Input / Output" : Ui.KindName(k),
+				k => k == NodeKind.Input && !IoInstruction.Separate ? Explanation : TutorDiagnostics.Purpose(k));
 		}
 	}
 

@@ -113,9 +113,9 @@ namespace Drasaza
             preview.Enabled = false;
             right.Controls.Add(preview, 0, 2);
 
-            // Starting on index 1 raises SelectedIndexChanged, so the preview is filled before the
-            // dialog first appears; the list must therefore hold at least two examples.
-            list.SelectedIndex = 1;
+            // Selecting the first example raises SelectedIndexChanged, so the preview is filled
+            // before the dialog first appears.
+            list.SelectedIndex = 0;
             Shown += delegate
             {
                 // ItemHeight is fixed at 80 for the 96 DPI layout and is rescaled here once the

@@ -348,7 +348,7 @@ namespace Drasaza
 
         private void PaintStickerConnections(Graphics g)
         {
-            if (!stickerDetached || stickerDetachNone || _dragNode == null || lift <= 0 || _diagram == null) return;
+            if (!(stickerDetached || stickerAmbiguous) || stickerDetachNone || _dragNode == null || lift <= 0 || _diagram == null) return;
             // For an ambiguous decision, every outgoing target is previewed. Otherwise only the
             // single continuation is previewed.
             IEnumerable<string> preferred = stickerAmbiguous

@@ -422,7 +422,7 @@ namespace Drasaza {
             foreach (var visual in _edgeVisuals) {
                 if (visual.Points == null) continue;
                 var bounds = visual.Bounds;
-                var margin = visual.LabelPadding > 36f ? visual.LabelPadding : 30f;
+                var margin = visual.LabelPadding > 30f ? visual.LabelPadding : 30f;
                 bounds.Inflate(margin, margin);
                 if (paintBounds.IntersectsWith(bounds) && RouteIntersects(visual.Points, paintBounds, visual.LabelPadding)) work++;
             }

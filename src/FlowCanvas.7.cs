@@ -276,7 +276,7 @@ namespace Drasaza
             SelectNode(created.Id);
             RaiseDiagramChanged();
             Focus();
-            Report(oldOut != null && kind != NodeKind.End
+            Report(oldOut != null && kind != NodeKind.End && oldContinuation != "none"
                 ? "Passaggio inserito. Il resto del percorso è ancora collegato."
                 : "Nuovo blocco creato e collegato.");
         }

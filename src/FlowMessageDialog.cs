@@ -63,7 +63,6 @@ namespace Drasaza
                 AddAction(yesLabel ?? (title == "Modifiche da salvare" ? "Salva" : title == "Recupera il lavoro" ? "Recupera" : "Sì"), DialogResult.Yes, true);
             }
             else AddAction("OK", DialogResult.OK, true);
-            if (yesLabel != null) AcceptButton = CancelButton;
             Ui.ApplyTheme(this);
             Ui.ThemeChanged += ThemeChanged;
             ResumeLayout(true);

@@ -64,15 +64,17 @@ namespace Drasaza
             }
             // A line counts as a heading when it has more than three characters, at least one
             // letter and no lowercase letters.
+            int offset = 0;
             foreach (string line in text.Lines)
             {
                 if (line.Length > 3 && line == line.ToUpperInvariant() && line.Any(char.IsLetter))
                 {
-                    // Find returns the first match in the whole text, so a heading whose text
-                    // appears earlier in the guide is recorded at that earlier position.
-                    int start = text.Find(line, RichTextBoxFinds.MatchCase);
+                    // Find searches from the start of this line, so a heading whose text appears
+                    // earlier in the guide is still recorded at its own line.
+                    int start = text.Find(line, offset, RichTextBoxFinds.MatchCase);
                     if (start >= 0) headings.Add(Tuple.Create(start, line.Length));
                 }
+                offset += line.Length + 1;
             }
             // The theme is applied here and again on Shown, because formatting set before the
             // control is displayed may not survive.

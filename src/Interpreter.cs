@@ -32,10 +32,10 @@ case NodeKind.Output:{string text=ValueFormatter.Format(block.Expression.Eval(va
 return true;
 }catch(FlowException ex){Fail(ex.Message);return false;}catch(System.OverflowException){Fail("Il valore numerico è troppo grande.");return false;}}
 /// <summary>
-/// Bad input leaves the interpreter waiting so the user can retry. Only the step limit moves it to
-/// Error.
+/// Bad input leaves the interpreter waiting so the user can retry. The step limit, or a missing
+/// link after the value is taken, moves it to Error.
 /// </summary>
-public bool ProvideInput(string raw){if(State!=RuntimeState.WaitingForInput)return false;if(Steps>=maxSteps){Fail("Limite di esecuzione raggiunto.");return false;}try{object value=Values.Input(raw);variables[InputVariable]=value;LastNodeId=CurrentNodeId;Steps++;LastMessage=InputVariable+" = "+ValueFormatter.Format(value);var from=CurrentNodeId;InputPrompt=null;InputVariable=null;State=RuntimeState.Running;Advance(from,"next");return true;}catch(FlowException ex){LastMessage=ex.Message;return false;}}
+public bool ProvideInput(string raw){if(State!=RuntimeState.WaitingForInput)return false;if(Steps>=maxSteps){Fail("Limite di esecuzione raggiunto.");return false;}try{object value=Values.Input(raw);variables[InputVariable]=value;LastNodeId=CurrentNodeId;Steps++;LastMessage=InputVariable+" = "+ValueFormatter.Format(value);var from=CurrentNodeId;InputPrompt=null;InputVariable=null;State=RuntimeState.Running;Advance(from,"next");return true;}catch(FlowException ex){if(State==RuntimeState.Running)Fail(ex.Message);else LastMessage=ex.Message;return false;}}
 /// <summary>
 /// Validation ensures each branch label appears once, so FirstOrDefault picks the single matching
 /// edge.

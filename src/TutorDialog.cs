@@ -307,7 +307,7 @@ private void CheckCurrent(){
  if(checking||session==null||!working){finalRequested=false;return;}
  // A pending draft is applied before checking so the check sees what the student typed. If saving
  // fails the check does not start and the failure text is already shown.
- Apply();if(!SaveSession())return;
+ Apply();if(!SaveSession()){finalRequested=false;return;}
  // The check runs on a worker thread, so it gets a cloned document and local copies of lesson,
  // session and runtime value. Edits made on the UI thread meanwhile cannot reach the diagram being
  // checked.
@@ -711,7 +711,7 @@ private void OpenInFreeEditor()
 {
    if(checking||session==null)return;
    StashDraft();var candidate=TutorStore.Copy(session);
-   foreach(TutorDraft draft in candidate.Drafts){FlowNode node=Tutor.Find(candidate.Document,draft.Node);if(node!=null){node.Text=draft.Text;node.Prompt=draft.Prompt;}}
+   foreach(TutorDraft draft in candidate.Drafts){FlowNode node=Tutor.Find(candidate.Document,draft.Node);if(node!=null){IoInstruction.Apply(node,draft.Text);node.Prompt=draft.Prompt;}}
    // Drafts are written into the nodes of a copy. The session is replaced only if that copy saves,
    // so a failed save leaves the tutor unchanged.
    candidate.Drafts.Clear();if(!store.Save(candidate)){notice.Text=store.Error;return;}

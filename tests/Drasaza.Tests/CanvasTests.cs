@@ -292,7 +292,7 @@ namespace Drasaza.Tests
             {
                 FlowCanvas preview = All(dialog).OfType<FlowCanvas>().Single();
                 Assert.False(preview.Enabled);
-                Assert.Equal(Examples.All()[1].Title, preview.Diagram.Title);
+                Assert.Equal(Examples.All()[0].Title, preview.Diagram.Title);
                 Assert.Null(dialog.Selected);
             }
         }

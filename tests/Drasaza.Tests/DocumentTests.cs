@@ -119,6 +119,9 @@ namespace Drasaza.Tests
             var test = new TestSession(back, "3", "positivo");
             while (!test.Tick()) { }
             Assert.True(test.Result.Passed, test.Result.Message);
+            // A loop whose body ends in a choice that goes back to the loop from both sides nests.
+            string nested = FlowPseudocode.Encode(FlowPseudocode.Decode("INIZIO\nLEGGI n\nMENTRE n > 0 FAI\nSE n > 5 ALLORA\nESEGUI n = n - 2\nALTRIMENTI\nESEGUI n = n - 1\nFINE SE\nFINE MENTRE\nFINE"));
+            Assert.Contains("    FINE SE\nFINE MENTRE", nested);
             var error = Assert.ThrowsAny<ArgumentException>(() => FlowPseudocode.Decode("INIZIO\nLEGGI x\nSE x > 0 ALLORA\nSTAMPA x\nFINE"));
             Assert.IsType<FlowPseudocode.ParseError>(error);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -38,6 +39,37 @@ namespace Drasaza.Tests
                     Assert.Equal("x = 1", ((TextBox)tutor.Controls.Find("TutorExpression", true)[0]).Text);
                 }
             });
+        }
+
+        [Fact]
+        public void OpeningTheSheetInTheFreeEditorReadsAnOutputDraftAsAnInstruction()
+        {
+            DataFolder();
+            Diagram document = DiagramIO.CreateBlank();
+            var block = new FlowNode { Kind = NodeKind.Output, Text = "x" };
+            document.Nodes.Add(block);
+            Assert.True(new TutorStore().Save(new TutorSession { Id = "workshop", Document = document }));
+            bool was = IoInstruction.Separate;
+            IoInstruction.Separate = false;
+            try
+            {
+                OnWindowThread(() =>
+                {
+                    using (var tutor = new TutorDialog(new TutorStore(), new LearningStore()))
+                    {
+                        tutor.Show();
+                        Application.DoEvents();
+                        tutor.OpenWorkshop();
+                        tutor.Canvas.SelectNode(block.Id);
+                        ((TextBox)tutor.Controls.Find("TutorExpression", true)[0]).Text = "stampa y";
+                        typeof(TutorDialog).GetMethod("OpenInFreeEditor", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tutor, null);
+                        FlowNode opened = Tutor.Find(tutor.EditorDocument, block.Id);
+                        Assert.Equal(NodeKind.Output, opened.Kind);
+                        Assert.Equal("y", opened.Text);
+                    }
+                });
+            }
+            finally { IoInstruction.Separate = was; }
         }
     }
 }

@@ -185,6 +185,8 @@ namespace Drasaza.Tests
             Assert.Equal(DialogResult.Cancel, Answer(null, null, save));
             Assert.Equal(DialogResult.No, Answer(null, null, () => FlowMessageDialog.Choose(null, "Continuare?", "Domanda", "Continua", "Fermati", false)));
             Assert.Equal(DialogResult.Yes, Answer("Continua", null, () => FlowMessageDialog.Choose(null, "Continuare?", "Domanda", "Continua", "Fermati", false)));
+            // Enter presses the primary action, with custom labels too.
+            Assert.Equal(DialogResult.Yes, Answer(null, form => form.AcceptButton.PerformClick(), () => FlowMessageDialog.Choose(null, "Continuare?", "Domanda", "Continua", "Fermati", false)));
         }
 
         [Fact]
