@@ -176,8 +176,8 @@ internal sealed class LearningDialog : Form {
   Action(string.IsNullOrEmpty(lesson.practiceExample)?"Apri il laboratorio":"Prova sul diagramma",Practice,false);
   LearningLesson[] all=LearningContent.Current.lessons;int index=Array.IndexOf(all,lesson);
   // The next lesson follows array order, across units. The last lesson instead returns to the
-  // overview, with its unit selected so the lesson can be selected again.
-  if(index+1<all.Length)Primary("Prossima lezione",delegate{SelectLesson(all[index+1].id);},true);else Primary("Torna al percorso",delegate{lesson=null;path.SelectedNode=path.SelectedNode.Parent;Render();},true);
+  // overview by selecting its unit, so the lesson can be selected again.
+  if(index+1<all.Length)Primary("Prossima lezione",delegate{SelectLesson(all[index+1].id);},true);else Primary("Torna al percorso",delegate{path.SelectedNode=path.SelectedNode.Parent;},true);
   Action("Ripassa questa lezione",delegate{store.State.Begin(lesson.id,true);introStep=0;completionNew=false;Save();reader.AutoScrollPosition=Point.Empty;Render();},false);
  }
  /// <summary>

@@ -421,8 +421,8 @@ namespace Drasaza
                     // is measured from the first visible line and the horizontal one from the
                     // current position in pixels, so it is turned into characters, at least one.
                     int firstLine = SendMessage(Handle, 0x00CE, IntPtr.Zero, IntPtr.Zero).ToInt32();
-                    int delta = position - bar.Info.Position, character = Math.Max(1, TextRenderer.MeasureText("x", owner.Font, Size.Empty, TextFormatFlags.NoPadding).Width);
-                    SendMessage(Handle, 0x00B6, new IntPtr(bar.Horizontal ? Math.Sign(delta) * Math.Max(1, Math.Abs(delta) / character) : 0),
+                    int delta = position - bar.Info.Position;
+                    SendMessage(Handle, 0x00B6, new IntPtr(bar.Horizontal ? Math.Sign(delta) * Math.Max(1, Math.Abs(delta) / Math.Max(1, TextRenderer.MeasureText("x", owner.Font, Size.Empty, TextFormatFlags.NoPadding).Width)) : 0),
                         new IntPtr(bar.Horizontal ? 0 : position - firstLine));
                 }
                 else if (list != null && !bar.Horizontal) list.TopIndex = Math.Max(0, Math.Min(list.Items.Count - 1, position));
