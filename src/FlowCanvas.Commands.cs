@@ -105,9 +105,9 @@ namespace Drasaza {
             CancelPointerGesture(false, false); var source = SelectedNodes(); if (source.Count == 0 || _diagram == null) return null;
             // Both limits are checked before RaiseDiagramChanging, so a refused duplicate leaves
             // no change or undo step.
-            if (_diagram.Nodes.Count + source.Count > 500) { Report("Non c'è spazio per duplicare la selezione: il limite è " + 500 + " blocchi."); return null; }
+            if (_diagram.Nodes.Count + source.Count > DiagramIO.MaxNodes) { Report("Non c'è spazio per duplicare la selezione: il limite è " + DiagramIO.MaxNodes + " blocchi."); return null; }
             var internalEdges = _diagram.Edges.Where(e => _selectedNodeIds.Contains(e.From) && _selectedNodeIds.Contains(e.To)).ToList();
-            if (_diagram.Edges.Count + internalEdges.Count > 1500) { Report("Non c'è spazio per duplicare i collegamenti: il limite è " + 1500 + "."); return null; }
+            if (_diagram.Edges.Count + internalEdges.Count > DiagramIO.MaxEdges) { Report("Non c'è spazio per duplicare i collegamenti: il limite è " + DiagramIO.MaxEdges + "."); return null; }
             var positions = source.ToDictionary(n => n.Id, n => new PointF(n.X, n.Y));
             PointF offset;
             if (!TryConstrainOffset(positions, new PointF(36, 36), out offset)) return null;

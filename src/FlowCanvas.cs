@@ -315,8 +315,8 @@ namespace Drasaza {
                 }
                 // The 500-block and 1500-link limits are checked before any change so a too-large
                 // paste leaves the diagram untouched.
-                if (_diagram.Nodes.Count+fragment.Nodes.Count>500 ||
-                    _diagram.Edges.Count+fragment.Edges.Count>1500) {
+                if (_diagram.Nodes.Count+fragment.Nodes.Count>DiagramIO.MaxNodes ||
+                    _diagram.Edges.Count+fragment.Edges.Count>DiagramIO.MaxEdges) {
                     Report("Non c'è spazio per incollare: massimo 500 blocchi e 1500 collegamenti. Nessuna modifica applicata.");
                     return false;
                 }
