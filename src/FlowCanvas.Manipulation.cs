@@ -145,7 +145,7 @@ namespace Drasaza
                 // Hold progress stays 0 until 800 ms after the press, then rises linearly to 1
                 // over the next 600 ms. At 1100 ms it is (1100-800)/600 = 0.5; the block lifts at
                 // 1400 ms.
-                holdFill = Math.Max(0f, Math.Min(1f, (now - holdStart - 800) / 600f));
+                holdFill = Math.Max(0f, Math.Min(1f, (now - holdStart - HoldGrace) / (float)HoldDuration));
                 // liftStart < 0 makes the lift setup run once per hold. Later ticks only advance
                 // the lift animation.
                 if (holdFill >= 1f && liftStart < 0)
@@ -190,7 +190,7 @@ namespace Drasaza
             {
                 if (arrangeCamera)
                 {
-                    float p = UiMotion.Enabled ? UiMotion.Spring(Math.Min(1f, (now - settleStart) / 360f))
+                    float p = UiMotion.Enabled ? UiMotion.Spring(Math.Min(1f, (now - settleStart) / (float)SettleDuration))
                         : 1f;
                     _panX = arrangeFromX + (arrangeToX - arrangeFromX) * p;
                     _panY = arrangeFromY + (arrangeToY - arrangeFromY) * p;
@@ -198,12 +198,12 @@ namespace Drasaza
                     _zoom = Math.Max(.18f, Math.Min(2.5f, arrangeFromZoom + (arrangeToZoom - arrangeFromZoom) * p));
                     RaiseViewChanged();
                     // The final frame snaps to the exact targets, removing spring rounding.
-                    if (!UiMotion.Enabled || now - settleStart >= 360)
+                    if (!UiMotion.Enabled || now - settleStart >= SettleDuration)
                     { _panX = arrangeToX; _panY = arrangeToY; _zoom = arrangeToZoom; arrangeCamera = false; }
                 }
                 // The stored before-positions are dropped after 360 ms. DisplayBounds then returns
                 // model positions.
-                if (settleFrom != null && (!UiMotion.Enabled || now - settleStart >= 360))
+                if (settleFrom != null && (!UiMotion.Enabled || now - settleStart >= SettleDuration))
                     settleFrom = null;
                 {
                     if (landingId != null)
@@ -330,7 +330,7 @@ namespace Drasaza
             }
             if (!_exportRendering && settleFrom != null && settleFrom.TryGetValue(n.Id, out from))
             {
-                float p = UiMotion.Enabled ? UiMotion.Spring(Math.Min(1f, (manipulationClock.ElapsedMilliseconds - settleStart) / 360f)) : 1f;
+                float p = UiMotion.Enabled ? UiMotion.Spring(Math.Min(1f, (manipulationClock.ElapsedMilliseconds - settleStart) / (float)SettleDuration)) : 1f;
                 // A block settles by interpolating from its old position to its model position.
                 // For example, from 100 to 300 at p = 0.5 it is drawn at 200.
                 r.X = from.X + (r.X - from.X) * p; r.Y = from.Y + (r.Y - from.Y) * p;
