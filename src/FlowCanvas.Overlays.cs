@@ -25,7 +25,7 @@ public partial class FlowCanvas : Control {
                 path.Flatten(null, .25f); flowPoints = path.PathPoints;
             }
             flowPath = edge.Path;
-            double length = 0; for (int i = 1; i < flowPoints.Length; i++) length += ExperienceDistance(flowPoints[i - 1], flowPoints[i]);
+            double length = 0; for (int i = 1; i < flowPoints.Length; i++) length += PointDistance(flowPoints[i - 1], flowPoints[i]);
             // Travel time scales with on-screen length at 650 pixels per second, capped at 3000
             // ms, and never drops below the duration already set: a 130-unit path at zoom 1 gives
             // 200 ms.
@@ -88,18 +88,18 @@ public partial class FlowCanvas : Control {
     /// </summary>
     internal static List<PointF> Prefix(PointF[] points, float progress) {
         var result = new List<PointF>(); if (points == null || points.Length == 0) return result; result.Add(points[0]);
-        double total = 0; for (int i = 1; i < points.Length; i++) total += ExperienceDistance(points[i - 1], points[i]);
+        double total = 0; for (int i = 1; i < points.Length; i++) total += PointDistance(points[i - 1], points[i]);
         double remaining = total * Math.Max(0, Math.Min(1, progress));
         for (int i = 1; i < points.Length; i++) {
             // Segments of near-zero length are skipped, so the division by d below never uses a
             // zero length.
-            double d = ExperienceDistance(points[i - 1], points[i]); if (d < .001) continue;
+            double d = PointDistance(points[i - 1], points[i]); if (d < .001) continue;
             if (remaining >= d) { result.Add(points[i]); remaining -= d; }
             else { float amount = (float)(remaining / d); result.Add(new PointF(points[i - 1].X + (points[i].X - points[i - 1].X) * amount, points[i - 1].Y + (points[i].Y - points[i - 1].Y) * amount)); break; }
         }
         return result;
     }
-    static double ExperienceDistance(PointF a, PointF b) { double dx = b.X - a.X, dy = b.Y - a.Y; return Math.Sqrt(dx * dx + dy * dy); }
+    static double PointDistance(PointF a, PointF b) { double dx = b.X - a.X, dy = b.Y - a.Y; return Math.Sqrt(dx * dx + dy * dy); }
     PointF ArrowHandle(EdgeVisual edge) {
         // When several answers lead to the same block, their handles sit apart just above that block.
         if (_diagram.Edges.Any(e => e.From == edge.Model.From && e.To == edge.Model.To && e.Branch != edge.Model.Branch)) {
@@ -110,7 +110,7 @@ public partial class FlowCanvas : Control {
             }
         }
         List<PointF> pts = edge.Points; PointF end = pts[pts.Count - 1], before = pts[pts.Count - 2];
-        double length = ExperienceDistance(before, end);
+        double length = PointDistance(before, end);
         // The handle sits 12 screen units back from the tip, but never more than 40% of the last
         // segment, so it stays on short segments.
         float pull = Math.Min(12 / Math.Max(.4f, _zoom), (float)length * .4f);
@@ -141,7 +141,7 @@ public partial class FlowCanvas : Control {
         EnsureScene(); PointF world = ClientToWorld(e.Location);
         // The selected edge is tried first, so it wins when handles overlap.
         foreach (EdgeVisual edge in _edgeVisuals.OrderByDescending(x => x.Model.Id == _selectedEdgeId)) {
-            if (!DecisionHandleVisible(edge) || ExperienceDistance(world, ArrowHandle(edge)) > 11 / Math.Max(.4f, _zoom)) continue;
+            if (!DecisionHandleVisible(edge) || PointDistance(world, ArrowHandle(edge)) > 11 / Math.Max(.4f, _zoom)) continue;
             RememberGestureSelection(); SetSelection(Enumerable.Empty<string>(), edge.Model.Id);
             rewireEdge = edge.Model.Id; rewireOrigin = e.Location; rewireMoved = false; Capture = true; Cursor = Cursors.Cross; RequestFrameRepaint();
             Report("Trascina la punta su un altro blocco. Esc annulla senza cambiare il collegamento."); return true;
