@@ -233,11 +233,11 @@ namespace Drasaza
         {
             // Each branch is tried on its own clone only to learn whether that branch can
             // continue. The diagram itself is not changed here.
-            bool trueOwns = FlowPlacement.DetachVia(DiagramIO.Clone(_diagram), n.Id, "true");
-            bool falseOwns = FlowPlacement.DetachVia(DiagramIO.Clone(_diagram), n.Id, "false");
+            bool trueAvailable = FlowPlacement.DetachVia(DiagramIO.Clone(_diagram), n.Id, "true");
+            bool falseAvailable = FlowPlacement.DetachVia(DiagramIO.Clone(_diagram), n.Id, "false");
             return BranchContinuationDialog.Choose(FindForm(), n,
                 "Quale ramo continua nel punto precedente?\nLe caselle di entrambi i rami restano sul foglio.", "Stacca la decisione",
-                true, trueOwns, falseOwns, false);
+                true, trueAvailable, falseAvailable, false);
         }
 
         private bool IsManipulationOverlay(FlowNode node)

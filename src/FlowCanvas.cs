@@ -377,7 +377,7 @@ namespace Drasaza {
             // Existing blocks are grown by 16 on every side so pasted blocks keep a gap rather
             // than merely not touching.
             for(int i=0;i<occupied.Count;i++){var box=occupied[i];box.Inflate(16,16);occupied[i]=box;}
-            var skeletons=fragment.Nodes.ToDictionary(n=>n.Id,n=>new PointF(n.X,n.Y));
+            var positions=fragment.Nodes.ToDictionary(n=>n.Id,n=>new PointF(n.X,n.Y));
             var viewCenter=anchor ?? ClientToWorld(new Point(ClientSize.Width/2,ClientSize.Height/2));
             // Snapping the offset keeps pasted blocks on the same grid alignment they had when
             // copied, as long as they were snapped already.
@@ -401,7 +401,7 @@ namespace Drasaza {
                 // A constraint failure aborts the whole search instead of trying the next
                 // candidate; the constrained offset, not the candidate, is what gets tested and
                 // returned.
-                if (!TryConstrainOffset(skeletons,candidate,out offset)) return false;
+                if (!TryConstrainOffset(positions,candidate,out offset)) return false;
                 var translation=offset;
                 if (!fragmentBounds.Any(box=>occupied.Any(other=>other.IntersectsWith(
                     new RectangleF(box.X+translation.X,box.Y+translation.Y,box.Width,box.Height)))))
