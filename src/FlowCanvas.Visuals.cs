@@ -285,26 +285,26 @@ namespace Drasaza {
             internal bool Scroll(int dx, int dy) {
                 int w = Width - Math.Abs(dx), h = Height - Math.Abs(dy);
                 if(w <= 0 || h <= 0) return false;
-                int srcX = Math.Max(0, dx), srcY = Math.Max(0, dy);
-                int dstX = Math.Max(0, -dx), dstY = Math.Max(0, -dy);
+                int toX = Math.Max(0, dx), toY = Math.Max(0, dy);
+                int fromX = Math.Max(0, -dx), fromY = Math.Max(0, -dy);
                 // GDI+ may still hold batched drawing; flushing before BitBlt keeps GDI from
                 // copying stale pixels. GdiFlush after it does the reverse for GDI+.
                 Graphics.Flush(FlushIntention.Sync);
                 if(_dc != IntPtr.Zero) {
-                    bool moved = BitBlt(_dc, srcX, srcY, w, h, _dc, dstX, dstY, SourceCopy);
+                    bool moved = BitBlt(_dc, toX, toY, w, h, _dc, fromX, fromY, SourceCopy);
                     GdiFlush();
                     return moved;
                 }
                 // The managed path copies the region first because drawing a bitmap onto itself
                 // would read pixels it is overwriting.
-                using(var copy = _portable.Clone(new Rectangle(dstX, dstY, w, h),
+                using(var copy = _portable.Clone(new Rectangle(fromX, fromY, w, h),
                         PixelFormat.Format32bppPArgb)) {
                     var old = Graphics.Save();
                     // SourceCopy replaces pixels instead of blending, so the premultiplied alpha
                     // is copied unchanged.
                     Graphics.CompositingMode = CompositingMode.SourceCopy;
                     Graphics.CompositingQuality = CompositingQuality.HighSpeed;
-                    Graphics.DrawImageUnscaled(copy, srcX, srcY);
+                    Graphics.DrawImageUnscaled(copy, toX, toY);
                     Graphics.Restore(old);
                 }
                 return true;
