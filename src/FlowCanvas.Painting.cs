@@ -260,7 +260,7 @@ namespace Drasaza
                 FlowNode node = visual.Model;
                 // The state is a bit mask: 1 selected, 2 current, 4 issue, 8 hover, 16 ports
                 // shown, 32 manipulation overlay. Any change to it repaints the node.
-                int state = (_selectedNodeIds.Contains(node.Id) ? 1 : 0) | (node.Id == _currentNodeId ? 2 : 0) | (_issueNodeIds.Contains(node.Id) ? 4 : 0) | (node.Id == _hoverNodeId ? 8 : 0) | (ShowsPorts(node) ? 16 : 0) | (IsManipulationOverlay(node) ? 32 : 0);
+                int state = (_selectedNodeIds.Contains(node.Id) ? VisualState.Selected : 0) | (node.Id == _currentNodeId ? 2 : 0) | (_issueNodeIds.Contains(node.Id) ? 4 : 0) | (node.Id == _hoverNodeId ? 8 : 0) | (ShowsPorts(node) ? 16 : 0) | (IsManipulationOverlay(node) ? VisualState.Landing : 0);
                 if (visual.Text != FlowSizing.Text(node) || visual.State != state || ((state & 2) != 0 && visual.PulseFrame != pulseFrame))
                 {
                     MarkWorldDirty(visual.Bounds, NodePaintPadding(node));
