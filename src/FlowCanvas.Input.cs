@@ -210,16 +210,16 @@ namespace Drasaza { public partial class FlowCanvas : Control {
         // True when the old arrow's target lies below its source. This is used for reflow only
         // when the insertion was actually applied.
         bool oldRight = oldEdge != null && FindNode(oldTo).Y > FindNode(oldFrom).Y;
-        Dictionary<string, PointF> origins = _dragOrigins, rollbackOrigins = new Dictionary<string, PointF>();
+        Dictionary<string, PointF> origins = _dragOrigins, finalPositions = new Dictionary<string, PointF>();
         // Records where each dragged node ended up after snapping. These are the positions written
         // back once the undo snapshot has been taken.
-        foreach (string id in origins.Keys) { FlowNode node = FindNode(id); if (node != null) rollbackOrigins[id] = new PointF(node.X, node.Y); }
+        foreach (string id in origins.Keys) { FlowNode node = FindNode(id); if (node != null) finalPositions[id] = new PointF(node.X, node.Y); }
         // True when any dragged node now sits away from its recorded origin, so a plain move still
         // produces an undoable change even without insertion or detaching.
-        bool canonical = rollbackOrigins.Any(pair => pair.Value != origins[pair.Key]);
+        bool positionChanged = finalPositions.Any(pair => pair.Value != origins[pair.Key]);
         // Nodes are put back at their pre-drag origins before any model change, so the snapshot
         // taken by RaiseDiagramChanging holds the original layout and undo returns the blocks to
-        // where the drag began. The final positions are reapplied later from rollbackOrigins.
+        // where the drag began. The final positions are reapplied later from finalPositions.
         ApplyOffset(origins, PointF.Empty); ClearPointerState(); Capture = false;
         string decision = wasAmbiguous ? "none" : null; if (wasAmbiguous && decision == null) { StartLanding(moved.Id, false); RequestFrameRepaint(); Report("Stacco annullato: posizione e collegamenti conservati."); return; }
         // The diagram may have been swapped while the drag was in progress. In that case the drag
@@ -237,18 +237,18 @@ namespace Drasaza { public partial class FlowCanvas : Control {
         try { branch = insertId == null ? null : InsertionBranch(moved, insertId, proposed); } finally { pendingDropPositions = null; pendingDropId = null; pendingDropDetached = false; }
         // "skip" keeps the dropped positions as final and clears the old arrow endpoints, so
         // Reflow receives no edge to adapt around.
-        if (branch == "skip") { foreach (string id in origins.Keys) rollbackOrigins[id] = placed[id]; oldTo = null; oldFrom = null; oldRight = false; }
+        if (branch == "skip") { foreach (string id in origins.Keys) finalPositions[id] = placed[id]; oldTo = null; oldFrom = null; oldRight = false; }
         // An insertion target with no chosen branch means the choice was dismissed, so the model
         // is left unchanged.
         if (insertId != null && branch == null) { StartLanding(moved.Id, false); RequestFrameRepaint(); Report("Inserimento annullato: posizione e collegamenti conservati."); return; }
         bool inserted = branch != null && branch != "skip" && ReferenceEquals(owner, _diagram);
         if (inserted && !FlowInsertion.Apply(proposed, moved.Id, insertId, branch)) { StartLanding(moved.Id, false); Report("Inserimento non disponibile. Nessuna modifica applicata."); return; }
         // Nothing moved, was inserted or was detached, so no undo entry is recorded.
-        if (!canonical && !inserted && !shouldDetach) { RequestFrameRepaint(); return; }
+        if (!positionChanged && !inserted && !shouldDetach) { RequestFrameRepaint(); return; }
         // RaiseDiagramChanging can run outside code that replaces the diagram. The owner is
         // checked again before any mutation.
         RaiseDiagramChanging(); if (!ReferenceEquals(owner, _diagram)) return;
-        ApplyOffset(rollbackOrigins, PointF.Empty);
+        ApplyOffset(finalPositions, PointF.Empty);
         // Repeats on the live diagram the same detach call that succeeded on the clone.
         bool changedDetach = wasNoDetach || decision == "none" ? FlowPlacement.Disconnect(_diagram, moved.Id) : wasDetached ? FlowPlacement.Detach(_diagram, moved.Id) : decision != null && FlowPlacement.DetachVia(_diagram, moved.Id, decision);
         bool applied = inserted && FlowInsertion.Apply(_diagram, moved.Id, insertId, branch);
