@@ -231,8 +231,8 @@ namespace Drasaza
             // Cerca un posto libero accanto alla posizione proposta, alternando destra e
             // sinistra a distanze crescenti; i blocchi che stanno per scendere contano
             // gia' nella loro nuova posizione.
-            RectangleF nb = DisplayBounds(created);
-            float nextX = created.X;
+            RectangleF createdBounds = DisplayBounds(created);
+            float proposedX = created.X;
 
             // At most 1000 tries; if none is free, the block keeps the last tried position even if
             // it overlaps.
@@ -251,8 +251,8 @@ namespace Drasaza
                 // Candidate offsets alternate right and left at growing distances: ring 1 gives +1
                 // step, ring 2 gives -1, ring 3 gives +2, ring 4 gives -2, where a step is the
                 // block width plus 30.
-                float delta = (((ring + 1) / 2) * (nb.Width + 30f)) * ((ring % 2 == 1) ? 1 : -1);
-                created.X = ClampCoordinate(nextX + delta);
+                float delta = (((ring + 1) / 2) * (createdBounds.Width + 30f)) * ((ring % 2 == 1) ? 1 : -1);
+                created.X = ClampCoordinate(proposedX + delta);
             }
             FlowEdge newIn = new FlowEdge { Id = Guid.NewGuid().ToString("N"), From = sourceId, To = created.Id, Branch = branch };
             RaiseDiagramChanging();
