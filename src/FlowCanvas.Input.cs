@@ -290,7 +290,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
         if (existing != null && existing.To == target.Id) { CancelConnection(false); SelectEdge(existing.Id); Report("I due blocchi sono già collegati."); return; }
         // The 1500-edge limit applies only to new edges. Retargeting replaces an edge and does not
         // add one.
-        if (existing == null && _diagram.Edges.Count >= 1500) { Report("Hai raggiunto il limite di " + 1500 + " collegamenti. Elimina un collegamento prima di aggiungerne un altro."); return; }
+        if (existing == null && _diagram.Edges.Count >= DiagramIO.MaxEdges) { Report("Hai raggiunto il limite di " + DiagramIO.MaxEdges + " collegamenti. Elimina un collegamento prima di aggiungerne un altro."); return; }
         if (existing != null) {
             Diagram replacementOwner = _diagram; FlowEdge replacedEdge = existing; string oldTargetId = existing.To;
             FlowNode oldTarget = FindNode(existing.To); string outputName = source.Kind == NodeKind.Decision ? source.GetBranchLabel(branch) : "Continua";

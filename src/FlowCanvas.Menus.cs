@@ -145,12 +145,12 @@ namespace Drasaza
 
             // Decisions skip this early check because their dialog can reduce the count to one;
             // the limit is checked again for every kind below.
-            if (kind != NodeKind.Decision && doc.Edges.Count - oldOutgoing + requestedOut > 1500)
+            if (kind != NodeKind.Decision && doc.Edges.Count - oldOutgoing + requestedOut > DiagramIO.MaxEdges)
             {
                 // The session is cleared before the message so that a modal report does not run
                 // while _pickerDocument still holds the document.
                 ClearBlockPickerSession(); // libera _pickerDocument prima di occupare la finestra
-                Report("Hai raggiunto il limite di " + 1500 + " collegamenti. Elimina un collegamento prima di aggiungerne un altro.");
+                Report("Hai raggiunto il limite di " + DiagramIO.MaxEdges + " collegamenti. Elimina un collegamento prima di aggiungerne un altro.");
                 return;
             }
 
@@ -180,7 +180,7 @@ namespace Drasaza
             // Recomputed with the user's choice: "none" means the decision keeps both exits free
             // and no onward link is added.
             requestedOut = 1 + (((oldOut != null && kind != NodeKind.End && oldContinuation != "none")) ? 1 : 0);
-            if (doc.Edges.Count - oldOutgoing + requestedOut > 1500)
+            if (doc.Edges.Count - oldOutgoing + requestedOut > DiagramIO.MaxEdges)
             { CancelConnection(false); Report("Limite di collegamenti raggiunto. Nessuna casella aggiunta."); return; }
             // The dialogs are modal, so the diagram, the connection or the old link may have
             // changed meanwhile; any difference cancels the insert.
@@ -407,14 +407,14 @@ namespace Drasaza
             _menuDuplicate.Visible = anyNodeSelected;
             // Duplicating adds one block per selected block, so the total must stay within the
             // 500-block limit.
-            _menuDuplicate.Enabled = _diagram != null && _diagram.Nodes.Count + SelectionCount <= 500;
+            _menuDuplicate.Enabled = _diagram != null && _diagram.Nodes.Count + SelectionCount <= DiagramIO.MaxNodes;
             _menuDuplicate.Text = SelectionCount > 1 ? "Duplica gruppo     Ctrl+D" : "Duplica blocco     Ctrl+D";
             _menuDelete.Visible = anySelection;
             _menuDelete.Text = SelectionCount > 1 ? "Elimina gruppo     Canc"
                 : anyNodeSelected ? "Elimina blocco     Canc"
                 : "Elimina collegamento     Canc";
             _menuSelectionSeparator.Visible = anySelection;
-            _menuAdd.Enabled = _diagram != null && _diagram.Nodes.Count < 500;
+            _menuAdd.Enabled = _diagram != null && _diagram.Nodes.Count < DiagramIO.MaxNodes;
             _menuSelectAll.Enabled = _diagram != null && _diagram.Nodes.Count > 0;
             FlowMenus.Apply(_menu);
         }
@@ -563,9 +563,9 @@ namespace Drasaza
 
         private bool CanAddNode()
         {
-            if (_diagram.Nodes.Count < 500)
+            if (_diagram.Nodes.Count < DiagramIO.MaxNodes)
                 return true;
-            Report("Hai raggiunto il limite di " + 500 + " blocchi. Elimina un blocco prima di aggiungerne un altro.");
+            Report("Hai raggiunto il limite di " + DiagramIO.MaxNodes + " blocchi. Elimina un blocco prima di aggiungerne un altro.");
             return false;
         }
 
