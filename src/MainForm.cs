@@ -62,7 +62,7 @@ namespace Drasaza {
         private readonly Panel verifyTab = new Panel();
         private readonly Panel runTab = new Panel();
         private readonly Panel inspector = new FlowScrollPanel();
-        private readonly Panel issuePanel = new ValidationIssuesView();
+        private readonly ValidationIssuesView issuePanel = new ValidationIssuesView();
         private readonly Panel runtimePanel = new FlowScrollPanel();
         private readonly Label documentTitle = Ui.Label("", 12f, null, true);
         private readonly Label statsLabel = Ui.Label("", 8.5f, Ui.Muted);
@@ -917,7 +917,7 @@ namespace Drasaza {
             issuePanel.AutoScroll = true;
             page.Controls.Add(issuePanel);
             issuePanel.BringToFront();
-            ((ValidationIssuesView)issuePanel).IssueActivated += issue => {
+            issuePanel.IssueActivated += issue => {
                 if (string.IsNullOrEmpty(issue.NodeId)) return;
                 CommitInspector(); Canvas.SelectNode(issue.NodeId); Canvas.CenterOnNode(issue.NodeId);
                 tabs.SelectedTab = blockTab; SetStatus(issue.Message + " " + issue.Suggestion);
@@ -1307,7 +1307,7 @@ namespace Drasaza {
         }
 
         private void ClearValidation() {
-            ((ValidationIssuesView)issuePanel).SetIssues(null, completed: false);
+            issuePanel.SetIssues(null, completed: false);
             verifySummary.Text = "Controlla il diagramma";
             verifySummary.ForeColor = Ui.Ink;
             verifyIntro.Text = "La verifica controlla struttura, espressioni e variabili. Prova dati confronta anche i risultati.";
@@ -1318,7 +1318,7 @@ namespace Drasaza {
             verifySummary.Text = errors == 0 ? "Pronto per la prova" : errors + " " + (errors == 1 ? "errore da correggere" : "errori da correggere");
             verifySummary.ForeColor = errors == 0 ? Ui.Green : Ui.Red;
             verifyIntro.Text = errors == 0 ? "Struttura e sintassi: nessun errore. " + (warnings > 0 ? warnings + " avvisi da valutare. " : "") + "Esegui l'algoritmo con i tuoi dati." : "Clicca una segnalazione per raggiungere il blocco. Correggi il problema e premi Ricontrolla.";
-            ((ValidationIssuesView)issuePanel).SetIssues(issues, completed: true);
+            issuePanel.SetIssues(issues, completed: true);
         }
 
         /// <summary>
