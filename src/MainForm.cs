@@ -1757,9 +1757,9 @@ namespace Drasaza {
         /// </summary>
         private byte[] ReadRecovery() {
             using (FileStream file = new FileStream(recoveryPath, FileMode.Open, FileAccess.Read, FileShare.Read)) {
-                // Empty files and files over 4194304 bytes (4 MiB) are rejected. This also keeps
-                // the (int) cast on the next line in range.
-                if (file.Length <= 0 || file.Length > 4194304) throw new InvalidDataException("Il recupero è vuoto o supera il limite consentito.");
+                // Empty files and files over DiagramIO.MaxFileBytes (4 MiB) are rejected. This also
+                // keeps the (int) cast on the next line in range.
+                if (file.Length <= 0 || file.Length > DiagramIO.MaxFileBytes) throw new InvalidDataException("Il recupero è vuoto o supera il limite consentito.");
                 byte[] value = new byte[(int)file.Length];
                 int offset = 0;
                 // A single Read may return fewer bytes than asked for, so reading loops until the
