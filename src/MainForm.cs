@@ -114,7 +114,7 @@ namespace Drasaza {
         private string homeLessonToResume;
         private bool arrangingHome;
         private FlowButton gridButton;
-        private FlowScrollPanel ioPalette;
+        private FlowScrollPanel blockPalette;
 
         /// <summary>
         /// Hides or shows the side panels. The view stays centred on the same world point, and it
@@ -819,12 +819,12 @@ namespace Drasaza {
         private void BuildPalette(TableLayoutPanel body) {
             var palette = new FlowScrollPanel { Dock = DockStyle.Fill, BackColor = Ui.Surface, Margin = Padding.Empty, AutoScroll = true };
             body.Controls.Add(palette, 0, 0);
-            ioPalette = palette;
+            blockPalette = palette;
             PopulatePalette();
         }
 
         private void PopulatePalette() {
-            FlowScrollPanel palette = ioPalette;
+            FlowScrollPanel palette = blockPalette;
             // Rebuilding from scratch after the I/O toggle changes disposes the old controls; only
             // removing them would leak their handles.
             foreach (Control control in palette.Controls.Cast<Control>().ToArray()) { palette.Controls.Remove(control); control.Dispose(); }
