@@ -220,7 +220,7 @@ namespace Drasaza
                                ? "La guida lo ha agganciato al punto indicato. Il contenuto lo scriverai tu nel passo successivo."
                                : "Ora puoi scrivere il contenuto e collegare le frecce richieste.");
             }
-            var userIssue = TutorDiagnostics.Before(node);
+            var userIssue = TutorDiagnostics.ShapeProblem(node);
             if (userIssue != null) return userIssue;
             if (node.Kind == NodeKind.Input)
             {
@@ -256,7 +256,7 @@ namespace Drasaza
             // execution. Only the first problem found is reported.
             foreach (var node in source.Nodes)
             {
-                var issue = TutorDiagnostics.Before(node);
+                var issue = TutorDiagnostics.ShapeProblem(node);
                 if (issue != null) return issue;
             }
             foreach (var validation in Validator.Validate(source).Where(i => i.Severity == Severity.Error))

@@ -33,7 +33,7 @@ namespace Drasaza
         /// operators, the Input rules, and the remaining checks from the most specific to the most
         /// general.
         /// </summary>
-        internal static TutorFeedback Before(FlowNode node)
+        internal static TutorFeedback ShapeProblem(FlowNode node)
         {
             if (node == null || node.Kind == NodeKind.Start || node.Kind == NodeKind.End) return null;
             // raw keeps the strings for the Input checks and the emptiness test; text has them
@@ -201,7 +201,7 @@ namespace Drasaza
             string output = Ui.KindName(node.Kind) + ". Hai scritto: «" + node.Text + "».\n";
             // Shape problems are explained before compiling, since their advice is friendlier than
             // the engine's.
-            TutorFeedback shape = Before(node); if (shape != null) return output + shape.Text;
+            TutorFeedback shape = ShapeProblem(node); if (shape != null) return output + shape.Text;
             CompiledBlock block;
             try
             {

@@ -108,7 +108,7 @@ private void RenderWorkspace(){desktopHeading.Text=lesson==null?"DRASAZA / Blocc
  // split width of 1500 gives 420, and 900 gives 340.
  split.Resize+=(s,e)=>{int width=Math.Max(340,Math.Min(420,split.ClientSize.Width/3));tutorInspectorWidth=width;split.ColumnStyles[1].Width=tutorExpanded?0:width;task.MaximumSize=new Size(Math.Max(300,split.ClientSize.Width-32),0);resultBand.Width=task.MaximumSize.Width;if(editor!=null&&!editor.IsDisposed&&!loading&&!editor.ContainsFocus&&Math.Abs(editor.ClientSize.Width-lastEditorWidth)>8){StashDraft();ShowEditor();}};
  canvas=new FlowCanvas{Dock=DockStyle.Fill,SnapToGrid=true,Diagram=session.Document};
- canvas.DiagramChanging+=(s,e)=>{StashDraft();Before(null);};
+ canvas.DiagramChanging+=(s,e)=>{StashDraft();PushUndo(null);};
  canvas.DiagramChanged+=(s,e)=>{AdoptRequiredNode();Changed();};
  canvas.PrepareClipboardSnapshot=snapshot=>{
    StashDraft();
@@ -119,7 +119,7 @@ private void RenderWorkspace(){desktopHeading.Text=lesson==null?"DRASAZA / Blocc
  left.Controls.Add(canvas,0,1);
  var strip=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=true,Padding=new Padding(8,5,4,2),BackColor=Ui.Surface};
  strip.Controls.Add(Ui.Button("Aggiungi",88,AddBlock));strip.Controls.Add(Ui.Button("Collega",80,Connect));
- strip.Controls.Add(Ui.Button("Riordina",90,()=>{canvas.ArrangeAnimated(()=>{Before(null);Tutor.Arrange(session.Document);Changed();});},true));
+ strip.Controls.Add(Ui.Button("Riordina",90,()=>{canvas.ArrangeAnimated(()=>{PushUndo(null);Tutor.Arrange(session.Document);Changed();});},true));
  var fit=Ui.Button("Tutto",66,()=>canvas.FitToView());fit.Accent=Ui.Blue;fit.AccessibleName="Mostra tutto il flowchart";strip.Controls.Add(fit);
  undoButton=Ui.Button("",42,Undo);undoButton.Glyph=ButtonGlyph.Undo;undoButton.AccessibleName="Annulla";
  redoButton=Ui.Button("",42,Redo);redoButton.Glyph=ButtonGlyph.Redo;redoButton.AccessibleName="Ripeti";
@@ -159,7 +159,7 @@ private void AdoptRequiredNode(){
 /// The snapshot is taken before the change. When a draft is being applied, that node's draft is
 /// removed from the snapshot so undo returns to the pre-edit text rather than reviving the draft.
 /// </summary>
-private void Before(string removeDraft){var before=TutorStore.Copy(session);if(removeDraft!=null)before.Drafts.RemoveAll(d=>d.Node==removeDraft);undo.Push(before);
+private void PushUndo(string removeDraft){var before=TutorStore.Copy(session);if(removeDraft!=null)before.Drafts.RemoveAll(d=>d.Node==removeDraft);undo.Push(before);
  // Keeps only the 30 newest snapshots. The stack enumerates newest first, so Take(30) is reversed
  // before pushing back to keep the newest on top. For example, 31 entries become the 30 most
  // recent, with the oldest dropped.
@@ -260,9 +260,9 @@ private void DraftChanged(){if(loading)return;StashDraft();if(expression!=null)c
 /// successful apply.
 /// </summary>
 private bool Apply(){StashDraft();if(editingId==null)return true;var node=Tutor.Find(session.Document,editingId);var draft=session.Drafts.FirstOrDefault(d=>d.Node==editingId);if(node==null||draft==null)return true;
- // Before is given the node id so the undo snapshot excludes this draft. Apply returns whether the
+ // PushUndo is given the node id so the undo snapshot excludes this draft. Apply returns whether the
  // resulting save succeeded.
- Before(editingId);canvas.ApplyTextEdit(node,()=>{IoInstruction.Apply(node,draft.Text);node.Prompt=draft.Prompt;});session.Drafts.Remove(draft);Changed();return saved;}
+ PushUndo(editingId);canvas.ApplyTextEdit(node,()=>{IoInstruction.Apply(node,draft.Text);node.Prompt=draft.Prompt;});session.Drafts.Remove(draft);Changed();return saved;}
 private void UpdateTask()
 {
     UpdateDesktopResult();if (session == null) return;
@@ -321,7 +321,7 @@ private void CheckCurrent(){
  // from being swapped while the worker runs.
  checking=true;navigation.Enabled=false;canvas.Enabled=false;inspectorTabs.Enabled=false;UpdateTask();
  Task.Run(()=>{try{if(activeLesson!=null)return Tutor.CheckStep(activeLesson,phase,document,runtimeValue);
-   foreach(FlowNode node in document.Nodes){TutorFeedback prediction=TutorDiagnostics.Before(node);if(prediction!=null)return prediction;}
+   foreach(FlowNode node in document.Nodes){TutorFeedback prediction=TutorDiagnostics.ShapeProblem(node);if(prediction!=null)return prediction;}
    ValidationIssue issue=Validator.Validate(document).FirstOrDefault(i=>i.Severity==Severity.Error);
    return issue==null?Tutor.Yes("Percorso eseguibile","La struttura è valida. Apri Prova per fornire dati e osservare i risultati: solo questo controllo non dimostra che il problema sia risolto."):TutorDiagnostics.Issue(issue);
   }catch(Exception error){return Tutor.No("check-failed","Non riesco a completare la verifica",error.Message,"Il foglio è conservato. Riprova il controllo.",null);}
@@ -363,7 +363,7 @@ private void AddBlock(){
   // The 500-block limit is checked after the choices are made but before anything changes, so
   // refusing leaves no undo entry.
   if(session.Document.Nodes.Count>=500){notice.Text="Raggiunto il limite di 500 caselle.";return;}
-  Before(null);FlowNode node=new FlowNode{Kind=(NodeKind)preset.kind,Text=preset.text};session.Document.Nodes.Add(node);
+  PushUndo(null);FlowNode node=new FlowNode{Kind=(NodeKind)preset.kind,Text=preset.text};session.Document.Nodes.Add(node);
   // The chosen exit is replaced, not added to: its old edge is removed and its target is reused
   // for the new block.
   var old=Tutor.Outgoing(session.Document,sourceNode.Id,branch);string target=old==null?null:old.To;if(old!=null)session.Document.Edges.Remove(old);Tutor.Connect(session.Document,sourceNode.Id,branch,node.Id);
@@ -384,7 +384,7 @@ private void AddBlock(){
  if(kind==null)return;
  // When Input and Output are not separate, choosing Input for a part whose lesson shape is an I/O
  // kind keeps the lesson's kind. This way the part still matches what the lesson checker expects.
- Before(null);TutorPart shapeSource=lesson.Part(next);Tutor.Insert(lesson,session.Document,next,!IoInstruction.Separate&&kind.Value==NodeKind.Input&&IoInstruction.IsIo((NodeKind)shapeSource.kind)?(NodeKind)shapeSource.kind:kind.Value);Changed();canvas.SelectNode(next);canvas.FitToView();}
+ PushUndo(null);TutorPart shapeSource=lesson.Part(next);Tutor.Insert(lesson,session.Document,next,!IoInstruction.Separate&&kind.Value==NodeKind.Input&&IoInstruction.IsIo((NodeKind)shapeSource.kind)?(NodeKind)shapeSource.kind:kind.Value);Changed();canvas.SelectNode(next);canvas.FitToView();}
 /// <summary>
 /// Labels are cut to 44 characters plus an ellipsis, and line breaks become spaces so each choice
 /// fits on one line.
@@ -398,11 +398,11 @@ private void ChangeKind(){var node=Tutor.Find(session.Document,canvas.SelectedNo
  // Outgoing edges that the new shape cannot have are dropped: all of them for End, "next" for a
  // decision, and true/false for other kinds. Incoming edges are dropped when the block becomes
  // Start.
- if(kind==null||kind==node.Kind)return;Before(null);node.Kind=kind.Value;session.Document.Edges.RemoveAll(e=>(e.From==node.Id&&(node.Kind==NodeKind.End||(node.Kind==NodeKind.Decision?e.Branch=="next":e.Branch!="next")))||(e.To==node.Id&&node.Kind==NodeKind.Start));Changed();}
+ if(kind==null||kind==node.Kind)return;PushUndo(null);node.Kind=kind.Value;session.Document.Edges.RemoveAll(e=>(e.From==node.Id&&(node.Kind==NodeKind.End||(node.Kind==NodeKind.Decision?e.Branch=="next":e.Branch!="next")))||(e.To==node.Id&&node.Kind==NodeKind.Start));Changed();}
 private void Connect(){var from=TutorChoiceDialog.Choose(this,"Da quale casella parte la freccia?",session.Document.Nodes.Where(n=>n.Kind!=NodeKind.End).ToArray(),NodeLabel,n=>TutorDiagnostics.Purpose(n.Kind));if(from==null)return;
  string branch=PickBranch(from);if(branch==null)return;
  var to=TutorChoiceDialog.Choose(this,"A quale casella arriva?",session.Document.Nodes.Where(n=>n.Kind!=NodeKind.Start&&n.Id!=from.Id).ToArray(),NodeLabel,n=>"La freccia sostituirà soltanto l'uscita scelta, se già collegata.");if(to==null)return;
- Before(null);Tutor.Connect(session.Document,from.Id,branch,to.Id);Changed();}
+ PushUndo(null);Tutor.Connect(session.Document,from.Id,branch,to.Id);Changed();}
 private void SaveCopy(){Apply();using(var save=new SaveFileDialog{Filter="Progetto Drasaza (*.drasaza)|*.drasaza",FileName=session.Document.Title+".drasaza",DefaultExt="drasaza",AddExtension=true}){if(save.ShowDialog(this)==DialogResult.OK)try{DiagramIO.Save(save.FileName,session.Document);var check=DiagramIO.Load(save.FileName);if(check.Nodes.Count!=session.Document.Nodes.Count)throw new IOException("Rilettura non riuscita.");notice.Text="Copia del progetto salvata.";}catch(Exception error){notice.Text="Non riesco a salvare la copia: "+error.Message;}}}
 private void MoreCommands(){
  var menu=new FlowContextMenu();
@@ -434,7 +434,7 @@ private void RenameVariable(){
   foreach(TutorDraft draft in candidate.Drafts)draft.Text=TutorVariables.Rewrite(draft.Text,map);
  }catch(FlowException error){notice.Text=error.Message;TutorTextDialog.ShowText(this,"Nome non cambiato",error.Message);return;}
  if(changes==0){notice.Text="Non ho trovato usi di questo nome da aggiornare.";return;}
- Before(null);session=candidate;editingId=null;Changed();
+ PushUndo(null);session=candidate;editingId=null;Changed();
  notice.Text="Variabile rinominata in "+changes+" caselle. Annulla ripristina tutto.";}
 /// <summary>
 /// The explanation uses a clone with the draft applied, so the guide describes the text being
@@ -685,7 +685,7 @@ private void UpdateDesktopResult()
 private void EditTerminalLabel(FlowNode node){
  // A blank label cannot be confirmed. Accepted text is trimmed and goes through the normal undo
  // and save path.
- using(var dialog=new Form{Text="Etichetta della casella",Size=new Size(480,220),StartPosition=FormStartPosition.CenterParent,Padding=new Padding(20),Font=Ui.Font(9.5f)}){var input=Ui.TextBox(false);input.Text=node.Text;input.MaxLength=128;input.Dock=DockStyle.Top;dialog.Controls.Add(input);var ok=Ui.Button("Salva etichetta",180,()=>{if(!string.IsNullOrWhiteSpace(input.Text))dialog.DialogResult=DialogResult.OK;else input.Focus();},true);ok.Dock=DockStyle.Bottom;dialog.Controls.Add(ok);dialog.AcceptButton=ok;Ui.ApplyTheme(dialog);if(dialog.ShowDialog(this)==DialogResult.OK){Before(null);node.Text=input.Text.Trim();Changed();}}}
+ using(var dialog=new Form{Text="Etichetta della casella",Size=new Size(480,220),StartPosition=FormStartPosition.CenterParent,Padding=new Padding(20),Font=Ui.Font(9.5f)}){var input=Ui.TextBox(false);input.Text=node.Text;input.MaxLength=128;input.Dock=DockStyle.Top;dialog.Controls.Add(input);var ok=Ui.Button("Salva etichetta",180,()=>{if(!string.IsNullOrWhiteSpace(input.Text))dialog.DialogResult=DialogResult.OK;else input.Focus();},true);ok.Dock=DockStyle.Bottom;dialog.Controls.Add(ok);dialog.AcceptButton=ok;Ui.ApplyTheme(dialog);if(dialog.ShowDialog(this)==DialogResult.OK){PushUndo(null);node.Text=input.Text.Trim();Changed();}}}
 internal Diagram EditorDocument{get;private set;}
 private void SyncTrialMode(bool trial)
 {
