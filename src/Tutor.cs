@@ -321,10 +321,10 @@ namespace Drasaza
                         // Names are paired by first-assignment order. If the counts differ no
                         // mapping is made, because a positional guess would pair unrelated
                         // variables.
-                        var am = expected.Assignments.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-                        var bm = written.Assignments.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-                        if (am.Length == bm.Length)
-                            for (int i = 0; i < am.Length; i++) names[am[i]] = bm[i];
+                        var expectedNames = expected.Assignments.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                        var writtenNames = written.Assignments.Select(x => x.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                        if (expectedNames.Length == writtenNames.Length)
+                            for (int i = 0; i < expectedNames.Length; i++) names[expectedNames[i]] = writtenNames[i];
                     }
                 }
                 catch (FlowException) { }
@@ -393,7 +393,7 @@ namespace Drasaza
             return null;
         }
 
-        internal static TutorFeedback Execute(Diagram source, TutorTrial trial, int passed, int total, TutorLesson assessment = null)
+        internal static TutorFeedback Execute(Diagram source, TutorTrial trial, int passed, int total, TutorLesson lesson = null)
         {
             // 2000 is passed as the step limit for the interpreter, so an endless loop ends
             // instead of hanging the tutor.
@@ -433,7 +433,7 @@ namespace Drasaza
                             {
                                 // An output beyond the expected count also counts as the first
                                 // wrong one.
-                                if (index >= trial.outputs.Length || !Matches(assessment, value, Literal(trial.outputs[index])))
+                                if (index >= trial.outputs.Length || !Matches(lesson, value, Literal(trial.outputs[index])))
                                 {
                                     firstBad = current.Id; responsible = current.Id;
                                     badScope = new Dictionary<string, object>(interpreter.Variables, StringComparer.OrdinalIgnoreCase);
@@ -449,8 +449,8 @@ namespace Drasaza
                                     // If the learner did not use a variable, connect
                                     // the displayed label back to the nearest decision.
                                     if (responsible == current.Id && lastDecision != null &&
-                                        LabelOutput(assessment) && value is string &&
-                                        assessment.trials.SelectMany(t => t.outputs).Any(t => SameLabel(value, Literal(t))))
+                                        LabelOutput(lesson) && value is string &&
+                                        lesson.trials.SelectMany(t => t.outputs).Any(t => SameLabel(value, Literal(t))))
                                         responsible = lastDecision;
                                 }
                             }
@@ -489,12 +489,12 @@ namespace Drasaza
             // case.
             bool same = outputs.Count == trial.outputs.Length;
             for (int i = 0; same && i < outputs.Count; i++)
-                if (!Matches(assessment, outputs[i], Literal(trial.outputs[i]))) same = false;
+                if (!Matches(lesson, outputs[i], Literal(trial.outputs[i]))) same = false;
             if (!same)
                 return WithEvidence(new TutorFeedback
                 {
                     Code = "wrong-result", Title = "Questo caso dà un risultato diverso", NodeId = responsible ?? firstBad ?? emitted.LastOrDefault(),
-                    Why = Context(trial) + "\nAtteso: " + (FreeMessage(assessment) ? "un messaggio di testo non vuoto, a tua scelta" : Describe(trial.outputs.Select(Literal))) + "\nOttenuto: " + Describe(outputs),
+                    Why = Context(trial) + "\nAtteso: " + (FreeMessage(lesson) ? "un messaggio di testo non vuoto, a tua scelta" : Describe(trial.outputs.Select(Literal))) + "\nOttenuto: " + Describe(outputs),
                     Fix = (firstBad == null ? "" : TutorDiagnostics.Explain(Find(source, firstBad), badScope) + "\n\n") +
                           ((responsible != null && responsible != firstBad)
                                ? "Casella evidenziata: " + Ui.KindName(Find(source, responsible).Kind) + " «" + Find(source, responsible).Text + "». È l'ultima scrittura del dato letto oppure l'ultima Decisione prima del risultato.\n\n"

@@ -50,9 +50,9 @@ namespace Drasaza
                 "Le virgolette tipografiche non delimitano un testo nel motore.", "Usa il tasto \" della tastiera: \"Ciao\".", node.Id);
             // Pairs laid out as symbol followed by its keyboard form; the loop steps by two. For
             // example ≥ is suggested as >=.
-            string[] widgets = { "≥", ">=", "≤", "<=", "≠", "!=", "×", "*", "÷", "/", "←", "=", "−", "-" };
-            for (int i = 0; i < widgets.Length; i += 2)
-                if (text.Contains(widgets[i])) return Tutor.No("unicode-operator", "Qui il simbolo si scrive diversamente", "Il motore accetta " + widgets[i + 1] + " al posto di " + widgets[i] + ".", "Scrivi " + widgets[i + 1] + " con i tasti normali. Il testo fra virgolette può contenere simboli.", node.Id);
+            string[] symbols = { "≥", ">=", "≤", "<=", "≠", "!=", "×", "*", "÷", "/", "←", "=", "−", "-" };
+            for (int i = 0; i < symbols.Length; i += 2)
+                if (text.Contains(symbols[i])) return Tutor.No("unicode-operator", "Qui il simbolo si scrive diversamente", "Il motore accetta " + symbols[i + 1] + " al posto di " + symbols[i] + ".", "Scrivi " + symbols[i + 1] + " con i tasti normali. Il testo fra virgolette può contenere simboli.", node.Id);
             if (node.Kind == NodeKind.Input)
             {
                 // Checked on raw, so an = inside quotes also counts here.

@@ -19,7 +19,7 @@ internal sealed class TutorDialog : Form {
  private readonly Timer draftTimer=new Timer{Interval=650};bool saved=true;int lastEditorWidth;TutorResultBand resultBand;float tutorInspectorWidth=378f;
  private Label desktopHeading;private TableLayoutPanel desktopShell;private Panel desktopFooter;
  private Control workspaceHeading;private Control trialTools;private FlowButton finishTrial;private Label trialState,trialOutputLabel;private string editingSelectionBeforeTrial;
-internal TutorDialog(TutorStore state,LearningStore previous){store=state;legacy=previous;BuildDesktopShell();}
+internal TutorDialog(TutorStore tutorStore,LearningStore learningStore){store=tutorStore;legacy=learningStore;BuildDesktopShell();}
 internal string PracticeExample{get;private set;}internal TutorSession Current=>session;internal FlowCanvas Canvas=>canvas;internal TutorFeedback Feedback=>feedback;
 private void UpdateProgress(){progress.Text=store.CompletedCount()+" / 24 lezioni completate";}
 /// <summary>

@@ -54,12 +54,12 @@ namespace Drasaza
                 {
                     while (index < text.Length && (char.IsLetterOrDigit(text[index]) || text[index] == '_')) index++;
                     string name = text.Substring(start, index - start);
-                    int available = index;
-                    while (available < text.Length && char.IsWhiteSpace(text[available])) available++;
+                    int following = index;
+                    while (following < text.Length && char.IsWhiteSpace(text[following])) following++;
                     string replacement;
                     // A name followed by an opening parenthesis, even after spaces, is a function
                     // call such as sqrt (x) and is never replaced.
-                    if ((available >= text.Length || text[available] != '(') && names.TryGetValue(name, out replacement))
+                    if ((following >= text.Length || text[following] != '(') && names.TryGetValue(name, out replacement))
                     {
                         output.Append(replacement);
                         continue;
