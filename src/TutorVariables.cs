@@ -20,10 +20,9 @@ namespace Drasaza
             int index = 0;
             while (index < text.Length)
             {
-                // start marks where the current token begins; the assignment leaves index
-                // unchanged, so the token always starts at the character read next and the loop
-                // advances at least one character per pass.
-                int start = index = index++;
+                // start marks where the current token begins; the loop advances at least one
+                // character per pass.
+                int start = index;
                 char current = text[index++];
                 // A quoted string runs to the matching quote; a backslash skips the next character
                 // so \" does not close it. An unclosed quote consumes the rest of the text.
