@@ -94,7 +94,7 @@ namespace Drasaza
             var part = lesson.Part(target);
             // Insert only adds ids declared by the lesson, never adds an id twice, and stops at
             // 500 nodes. Any of these refusals returns false and leaves the diagram unchanged.
-            if (part == null || Find(d, target) != null || d.Nodes.Count >= 500) return false;
+            if (part == null || Find(d, target) != null || d.Nodes.Count >= DiagramIO.MaxNodes) return false;
             d.Nodes.Add(new FlowNode { Id = target, Kind = kind, Text = kind == NodeKind.Start ? "Inizio" : kind == NodeKind.End ? "Fine" : ""});
             // Guided lessons auto-wire every lesson edge touching the new node once both ends
             // exist. A branch that already has an outgoing edge is left alone, so learner wiring

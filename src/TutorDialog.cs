@@ -219,7 +219,7 @@ private void ShowEditor(){
  if(lesson!=null&&session.Step<lesson.steps.Length&&lesson.steps[session.Step].action==Tutor.Value){
   y=EditorText("Il dato durante l'esecuzione",y,13,true,Ui.Ink);
   y=EditorText("Qui scrivi il valore richiesto, non il nome della variabile né un calcolo.",y);
-  runtimeValue=Ui.TextBox(false);runtimeValue.Name="TutorRuntimeValue";runtimeValue.AccessibleName="Valore Input dell'esercizio";runtimeValue.Text=session.RuntimeValue;runtimeValue.MaxLength=32768;
+  runtimeValue=Ui.TextBox(false);runtimeValue.Name="TutorRuntimeValue";runtimeValue.AccessibleName="Valore Input dell'esercizio";runtimeValue.Text=session.RuntimeValue;runtimeValue.MaxLength=Values.MaxStringLength;
   runtimeValue.SetBounds(14,y,Math.Max(230,editor.ClientSize.Width-34),30);editor.Controls.Add(runtimeValue);y+=46;
   runtimeValue.TextChanged+=(s,e)=>{session.RuntimeValue=runtimeValue.Text;DraftChanged();};}
  if(node==null){y=EditorText(lesson==null?"Il tuo foglio guidato":"Scegli una casella",y,16,true,Ui.Ink);
@@ -362,7 +362,7 @@ private void AddBlock(){
   string branch=PickBranch(sourceNode);if(branch==null)return;
   // The 500-block limit is checked after the choices are made but before anything changes, so
   // refusing leaves no undo entry.
-  if(session.Document.Nodes.Count>=500){notice.Text="Raggiunto il limite di 500 caselle.";return;}
+  if(session.Document.Nodes.Count>=DiagramIO.MaxNodes){notice.Text="Raggiunto il limite di 500 caselle.";return;}
   PushUndo(null);FlowNode node=new FlowNode{Kind=(NodeKind)preset.kind,Text=preset.text};session.Document.Nodes.Add(node);
   // The chosen exit is replaced, not added to: its old edge is removed and its target is reused
   // for the new block.
@@ -465,7 +465,7 @@ private void BuildRunner(TabPage target){var root=new TableLayoutPanel{Dock=Dock
  controls.WrapContents=true;controls.AutoSize=true;layout.RowStyles[1].SizeType=SizeType.AutoSize;
  runInputPanel=new Panel{Dock=DockStyle.Fill};
  runQuestion=Ui.TextBox(true);runQuestion.ReadOnly=true;runQuestion.Font=Ui.Font(10);runQuestion.AccessibleName="Domanda e nome della variabile Input";runQuestion.SetBounds(0,0,258,66);runInputPanel.Controls.Add(runQuestion);
- runInput=Ui.TextBox(false);runInput.Name="TutorRunInput";runInput.AccessibleName="Valore richiesto durante Prova";runInput.MaxLength=32768;runInput.SetBounds(0,76,142,29);runInputPanel.Controls.Add(runInput);
+ runInput=Ui.TextBox(false);runInput.Name="TutorRunInput";runInput.AccessibleName="Valore richiesto durante Prova";runInput.MaxLength=Values.MaxStringLength;runInput.SetBounds(0,76,142,29);runInputPanel.Controls.Add(runInput);
  var send=Ui.Button("Invia dato",104,SubmitRun);send.SetBounds(150,74,104,34);runInputPanel.Controls.Add(send);
  runInputPanel.Resize+=(s,e)=>{runQuestion.Width=runInputPanel.ClientSize.Width;send.Left=Math.Max(150,runInputPanel.ClientSize.Width-send.Width);runInput.Width=Math.Max(100,send.Left-8);};
  runInput.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return){SubmitRun();e.SuppressKeyPress=true;}};

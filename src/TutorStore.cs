@@ -51,10 +51,10 @@ namespace Drasaza
             {
                 // Each draft must name a distinct node that exists in the saved document; a single
                 // bad draft rejects the whole file.
-                if (d == null || string.IsNullOrEmpty(d.Node) || !seen.Add(d.Node) || Tutor.Find(state.Document, d.Node) == null || d.Text == null || d.Text.Length > 8192 || d.Prompt == null || d.Prompt.Length > 1024)
+                if (d == null || string.IsNullOrEmpty(d.Node) || !seen.Add(d.Node) || Tutor.Find(state.Document, d.Node) == null || d.Text == null || d.Text.Length > DiagramIO.MaxBlockText || d.Prompt == null || d.Prompt.Length > 1024)
                     throw new InvalidDataException("La bozza non è leggibile.");
             }
-            if (state.RuntimeValue == null || state.RuntimeValue.Length > 32768) throw new InvalidDataException("Il dato salvato è troppo lungo.");
+            if (state.RuntimeValue == null || state.RuntimeValue.Length > Values.MaxStringLength) throw new InvalidDataException("Il dato salvato è troppo lungo.");
             return state;
         }
         private static TutorSession Read(string path, string id)
