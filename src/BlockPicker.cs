@@ -92,11 +92,11 @@ namespace Drasaza
 			Size menuSize = GetPreferredSize(Size.Empty);
 			Point screenPoint = owner.PointToScreen(clientPoint);
 			Rectangle monitor = Screen.FromPoint(screenPoint).WorkingArea;
-			Rectangle browser = Rectangle.Intersect(owner.RectangleToScreen(owner.ClientRectangle), monitor);
+			Rectangle ownerArea = Rectangle.Intersect(owner.RectangleToScreen(owner.ClientRectangle), monitor);
 			// The owner's visible client area, clipped to the monitor, is preferred only if the
 			// menu fits inside it with 12 pixels to spare. Otherwise the whole working area of the
 			// monitor is used.
-			Rectangle workspace = browser.Width >= menuSize.Width + 12 && browser.Height >= menuSize.Height + 12 ? browser : monitor;
+			Rectangle workspace = ownerArea.Width >= menuSize.Width + 12 && ownerArea.Height >= menuSize.Height + 12 ? ownerArea : monitor;
 			int x = screenPoint.X + 12;
 			int y = screenPoint.Y + 12;
 			// The menu opens 12 pixels below and right of the pointer. If that would cross the

@@ -71,10 +71,10 @@ namespace Drasaza
             float arrowSpace = (item.HasDropDownItems ? 34 : 16) * scale;
             // Space reserved right of the caption. At scale 1, with a submenu and a 60 px badge,
             // that is 34 + 60 + 8 = 102 px, and the caption starts at 44.
-            int textWidth = (int)arrowSpace + badgeWidth + (badgeWidth > 0 ? (int)(8 * scale) : 0);
+            int reserved = (int)arrowSpace + badgeWidth + (badgeWidth > 0 ? (int)(8 * scale) : 0);
             using (Font font = Ui.Font(10F, FontStyle.Regular))
                 TextRenderer.DrawText(e.Graphics, parts[0], font, new Rectangle((int)(44 * scale), 0, Math.Max(1,
-                    item.Width - (int)(44 * scale) - textWidth), item.Height), color,
+                    item.Width - (int)(44 * scale) - reserved), item.Height), color,
                     TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
             if (item.HasDropDownItems) using (Pen pen = new Pen(UiMotion.Blend(Ui.Muted, Ui.Blue, hover), 1.7F * scale) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             {
