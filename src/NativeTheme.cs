@@ -348,7 +348,7 @@ namespace Drasaza
                 long raw = packed.ToInt64();
                 // Each 16-bit half is cast through short so negative coordinates stay negative,
                 // such as on monitors left of or above the primary one.
-                return new Point((int)(short)(raw & 0xffff), (int)(short)((raw >> 16) & 0xffff));
+                return new Point((short)(raw & 0xffff), (short)((raw >> 16) & 0xffff));
             }
 
             private void BeginScroll(ScrollGeometry bar, Point screen)
