@@ -58,7 +58,7 @@ namespace Drasaza
             }
 
             // A block with no exit needs one new arrow, so the cap of 1500 is checked only here.
-            if (n.Kind != NodeKind.Decision && outgoing.Length == 0 && d.Edges.Count >= 1500)
+            if (n.Kind != NodeKind.Decision && outgoing.Length == 0 && d.Edges.Count >= DiagramIO.MaxEdges)
                 return "Hai raggiunto il limite di collegamenti.";
             return null;
         }
@@ -74,7 +74,7 @@ namespace Drasaza
             if (n.Kind == NodeKind.Decision &&
                 continuation != "true" && continuation != "false" && continuation != "none")
                 return false;
-            if (n.Kind == NodeKind.Decision && continuation != "none" && d.Edges.Count >= 1500)
+            if (n.Kind == NodeKind.Decision && continuation != "none" && d.Edges.Count >= DiagramIO.MaxEdges)
                 return false;
             var edge = d.Edges.First(x => x.Id == edgeId);
             // Read before the edge is retargeted at the block below.

@@ -66,8 +66,8 @@ string next; if (!aliases.TryGetValue(id, out next)) throw new ParseError(line, 
 return id;
 }
 FlowNode Node(NodeKind kind, string text, int line) {
-if (doc.Nodes.Count >= 500) throw new ParseError(line, "Massimo 500 blocchi.");
-if (text.Length > 8192) throw new ParseError(line, "Un blocco supera 8192 caratteri.");
+if (doc.Nodes.Count >= DiagramIO.MaxNodes) throw new ParseError(line, "Massimo 500 blocchi.");
+if (text.Length > DiagramIO.MaxBlockText) throw new ParseError(line, "Un blocco supera 8192 caratteri.");
 // Nodes are stacked vertically in creation order. For example, the third node created gets Y = 80
 // + 2·150 = 380.
 FlowNode n = new FlowNode { Kind = kind, Text = text, X = 350f, Y = 80 + doc.Nodes.Count * 150 }; doc.Nodes.Add(n);
