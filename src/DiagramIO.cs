@@ -225,8 +225,8 @@ namespace Drasaza
                 CheckText(n.FalseLabel, 60, "etichetta del ramo falso");
                 // A null colour is allowed and means no colour was set; any non-null value must
                 // match the format exactly.
-                if ((n.TrueColor != null && !BranchColor(n.TrueColor)) ||
-                    (n.FalseColor != null && !BranchColor(n.FalseColor)))
+                if ((n.TrueColor != null && !IsHexColor(n.TrueColor)) ||
+                    (n.FalseColor != null && !IsHexColor(n.FalseColor)))
                     throw new InvalidDataException("Il colore del ramo deve avere il formato #RRGGBB.");
                 if (float.IsNaN(n.X) || float.IsInfinity(n.X) || float.IsNaN(n.Y) || float.IsInfinity(n.Y) ||
                     Math.Abs(n.X) > 100000f || Math.Abs(n.Y) > 100000f)
@@ -259,7 +259,7 @@ namespace Drasaza
                 throw new InvalidDataException("Testo troppo lungo: " + name + " (massimo " + max + " caratteri).");
         }
 
-        private static bool BranchColor(string color)
+        private static bool IsHexColor(string color)
         {
             // For example, "#1a2B3c" passes, while "1a2B3c" and "#1a2B3" fail.
             if (color.Length != 7 || color[0] != '#') return false;
