@@ -91,9 +91,9 @@ namespace Drasaza
                     Region yes = Build(edges[0].To, join ?? stop, path, depth + 1), no = Build(edges[1].To, join ?? stop, path, depth + 1);
                     // For example, with a node width of 120 and a widest branch of 200, off is
                     // max(60+48, 100+48) = 148, giving a width of 2*148+200 = 496.
-                    float mw = Math.Max(yes.Width, no.Width), off = Math.Max(bounds.Width / 2 + Gap / 2, mw / 2 + Gap / 2), rowY = result.Height + RowGap;
+                    float widest = Math.Max(yes.Width, no.Width), off = Math.Max(bounds.Width / 2 + Gap / 2, widest / 2 + Gap / 2), rowY = result.Height + RowGap;
                     result.Add(yes, -off, rowY); result.Add(no, off, rowY);
-                    result.Width = Math.Max(result.Width, 2 * off + mw); result.Height = rowY + Math.Max(yes.Height, no.Height);
+                    result.Width = Math.Max(result.Width, 2 * off + widest); result.Height = rowY + Math.Max(yes.Height, no.Height);
                     id = join; continue;
                 }
                 id = edges[0].To;

@@ -35,7 +35,7 @@ namespace Drasaza
             // in cui richiudere il percorso e lo si spacca senza preavviso.
             string target = Continuation(d, id);
             if (target == null) return false;
-            foreach (var env in d.Edges.Where(e => e.To == id)) env.To = target;
+            foreach (var edge in d.Edges.Where(e => e.To == id)) edge.To = target;
             d.Edges.RemoveAll(e => e.From == id);
             return true;
         }
@@ -63,7 +63,7 @@ namespace Drasaza
                 e.To == id || !d.Nodes.Any(x => x.Id == e.To && x.Kind != NodeKind.Start) ||
                 d.Edges.Any(x => x.To == id && x.From == e.To)) return false;
             string target = e.To;
-            foreach (var env in d.Edges.Where(x => x.To == id)) env.To = target;
+            foreach (var edge in d.Edges.Where(x => x.To == id)) edge.To = target;
             d.Edges.RemoveAll(x => x.From == id);
             return true;
         }
@@ -118,12 +118,12 @@ namespace Drasaza
                 var p = r; p.Inflate(18f, 18f);
                 foreach (var node in d.Nodes) { if (node == current || node == anchor) continue;
                     var o = FlowCanvas.GetNodeBounds(node); if (!p.IntersectsWith(o)) continue;
-                    var old = boxes[node.Id]; var anchorOld = boxes[current.Id];
+                    var old = boxes[node.Id]; var currentOld = boxes[current.Id];
                     // Pushes vertically when the original columns overlap by more than 65% of the
                     // narrower width; source and target always move vertically.
-                    bool y = node == target || node == source ||
-                        Math.Abs(old.X - anchorOld.X) < Math.Min(old.Width, anchorOld.Width) * 0.65f;
-                    if (y)
+                    bool vertical = node == target || node == source ||
+                        Math.Abs(old.X - currentOld.X) < Math.Min(old.Width, currentOld.Width) * 0.65f;
+                    if (vertical)
                     {
                         // When resizing, the side is decided by the original top; otherwise by
                         // comparing centres with the anchor.
