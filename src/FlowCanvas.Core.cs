@@ -38,9 +38,9 @@ namespace Drasaza {
         private readonly Font _smallFont = new Font("Segoe UI", 12f, FontStyle.Regular, GraphicsUnit.Pixel);
         private readonly Font _smallBoldFont = new Font("Segoe UI", 12f, FontStyle.Bold, GraphicsUnit.Pixel);
         private readonly Font _emptyTitleFont = new Font("Segoe UI", 21.333f, FontStyle.Bold, GraphicsUnit.Pixel);
-        private EventHandler mv, mw, mx, my, mz, na;
-        private EventHandler<StatusEventArgs> nb;
-        private Action<string> nc;
+        private EventHandler selectionChanged, editRequested, diagramChanging, diagramChanged, viewChanged, connectionStateChanged;
+        private EventHandler<StatusEventArgs> statusChanged;
+        private Action<string> readOnlyNodeTapped;
 
         public FlowCanvas() {
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
@@ -56,13 +56,13 @@ namespace Drasaza {
             Ui.ThemeChanged += OnThemeChanged;
         }
 
-        public event EventHandler SelectionChanged { add { mv += value; } remove { mv -= value; } }
-        public event EventHandler EditRequested { add { mw += value; } remove { mw -= value; } }
-        public event EventHandler DiagramChanging { add { mx += value; } remove { mx -= value; } }
-        public event EventHandler DiagramChanged { add { my += value; } remove { my -= value; } }
-        public event EventHandler ViewChanged { add { mz += value; } remove { mz -= value; } }
-        public event EventHandler ConnectionStateChanged { add { na += value; } remove { na -= value; } }
-        public event EventHandler<StatusEventArgs> StatusChanged { add { nb += value; } remove { nb -= value; } }
+        public event EventHandler SelectionChanged { add { selectionChanged += value; } remove { selectionChanged -= value; } }
+        public event EventHandler EditRequested { add { editRequested += value; } remove { editRequested -= value; } }
+        public event EventHandler DiagramChanging { add { diagramChanging += value; } remove { diagramChanging -= value; } }
+        public event EventHandler DiagramChanged { add { diagramChanged += value; } remove { diagramChanged -= value; } }
+        public event EventHandler ViewChanged { add { viewChanged += value; } remove { viewChanged -= value; } }
+        public event EventHandler ConnectionStateChanged { add { connectionStateChanged += value; } remove { connectionStateChanged -= value; } }
+        public event EventHandler<StatusEventArgs> StatusChanged { add { statusChanged += value; } remove { statusChanged -= value; } }
 
         public Diagram Diagram {
             get { return _diagram; }
@@ -323,7 +323,7 @@ namespace Drasaza {
             StartLanding(node.Id, false); AnimatePlacement(previous);
             Focus();
             Report(applied ? "Blocco inserito nella freccia. Ctrl+Z annulla." : chooseIo ? "Blocco aggiunto: scrivi «leggi x» o «stampa x»." : "Blocco aggiunto. Fai doppio clic per modificarlo.");
-            if (chooseIo && mw != null) mw(this, EventArgs.Empty);
+            if (chooseIo && editRequested != null) editRequested(this, EventArgs.Empty);
         }
     }
 }

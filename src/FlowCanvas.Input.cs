@@ -67,8 +67,8 @@ namespace Drasaza { public partial class FlowCanvas : Control {
         if (ViewOnly && e.Button != MouseButtons.Middle) {
             string node = readOnlyDownNode; readOnlyDownNode = null;
             // In view-only mode, a left click without drag movement on the node pressed earlier is
-            // forwarded to nc, if it is set.
-            if (e.Button == MouseButtons.Left && node != null && !DragDisplaced(e.Location)) { Action<string> viewNode = nc; if (viewNode != null) viewNode(node); }
+            // forwarded to readOnlyNodeTapped, if it is set.
+            if (e.Button == MouseButtons.Left && node != null && !DragDisplaced(e.Location)) { Action<string> viewNode = readOnlyNodeTapped; if (viewNode != null) viewNode(node); }
             return;
         }
         _lastMouse = e.Location;
@@ -97,7 +97,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
             else { string click = _collapseOnClickId; string toggleOff = _toggleOffOnClickId; ClearPointerState(); if (toggleOff != null) SetSelection(_selectedNodeIds.Where(id => id != toggleOff), null); else if (click != null) SetSelection(new[] { click }, null); }
         }
         Capture = false; Cursor = IsConnecting ? Cursors.Cross : Cursors.Default; RequestFrameRepaint();
-        if (editOnClick) { SelectNode(readyDoubleEdit); EventHandler modifyNode = mw; if (modifyNode != null) modifyNode(this, EventArgs.Empty); }
+        if (editOnClick) { SelectNode(readyDoubleEdit); EventHandler modifyNode = editRequested; if (modifyNode != null) modifyNode(this, EventArgs.Empty); }
         if (showContextMenu) ShowContextMenu(e.Location);
     }
     protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); SetHoverNode(null); _toolTip.SetToolTip(this, string.Empty); }
@@ -129,7 +129,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
         } else if (e.KeyCode == Keys.Delete || e.KeyCode == Keys.Back) { DeleteSelection(); e.Handled = true; e.SuppressKeyPress = true; }
         else if (e.Control && e.KeyCode == Keys.D) { DuplicateSelected(); e.Handled = true; e.SuppressKeyPress = true; }
         else if (e.Control && e.KeyCode == Keys.A) { SelectAllNodes(); e.Handled = true; e.SuppressKeyPress = true; }
-        else if (e.KeyCode == Keys.Return && FindNode(_selectedNodeId) != null) { EventHandler modifyNode = mw; if (modifyNode != null) modifyNode(this, EventArgs.Empty); e.Handled = true; e.SuppressKeyPress = true; }
+        else if (e.KeyCode == Keys.Return && FindNode(_selectedNodeId) != null) { EventHandler modifyNode = editRequested; if (modifyNode != null) modifyNode(this, EventArgs.Empty); e.Handled = true; e.SuppressKeyPress = true; }
         else if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right || e.KeyCode == Keys.Up || e.KeyCode == Keys.Down) {
             List<FlowNode> nodes = SelectedNodes();
             if (nodes.Count != 0) {

@@ -322,7 +322,7 @@ namespace Drasaza
             _menu.Items.Add(new FlowMenuHeading("Sul foglio", "Rotella premuta per spostare"));
             _menuCancel = new ToolStripMenuItem("Annulla collegamento", null, delegate { CancelConnection(); });
             _menuConnectionSeparator = new ToolStripSeparator();
-            _menuEdit = new ToolStripMenuItem("Modifica blocco…", null, delegate { if (SelectedNodeId != null && mw != null) mw(this, EventArgs.Empty); });
+            _menuEdit = new ToolStripMenuItem("Modifica blocco…", null, delegate { if (SelectedNodeId != null && editRequested != null) editRequested(this, EventArgs.Empty); });
             _menuNext = new ToolStripMenuItem("Collega al blocco successivo", null, delegate { BeginConnect(SelectedNodeId, "next"); });
             _menuTrue = new ToolStripMenuItem("Collega il ramo Sì", null, delegate { BeginConnect(SelectedNodeId, "true"); });
             _menuFalse = new ToolStripMenuItem("Collega il ramo No", null, delegate { BeginConnect(SelectedNodeId, "false"); });

@@ -303,10 +303,10 @@ path.AddArc(bounds.Left,bounds.Bottom-diameter,diameter,diameter,90,90); path.Cl
 return path;
 }
 /// <summary>
-/// Only forwards subscriptions to nc, so handlers added here are stored with any added to nc
-/// directly.
+/// Only forwards subscriptions to the readOnlyNodeTapped field, so handlers added here are stored
+/// with any added to it directly.
 /// </summary>
-internal event Action<string> ReadOnlyNodeTapped { add { nc += value; } remove { nc -= value; } }
+internal event Action<string> ReadOnlyNodeTapped { add { readOnlyNodeTapped += value; } remove { readOnlyNodeTapped -= value; } }
 protected override void OnMouseDown(MouseEventArgs e) {
 base.OnMouseDown(e);
 // In view-only mode only the left button is handled: it records the node under the pointer so a

@@ -89,15 +89,15 @@ namespace Drasaza {
         }
 
         private void Report(string message) {
-            if(nb != null) nb(this, new StatusEventArgs(message));
+            if(statusChanged != null) statusChanged(this, new StatusEventArgs(message));
         }
 
         private void RaiseSelectionChanged() {
-            if(mv != null) mv(this, EventArgs.Empty);
+            if(selectionChanged != null) selectionChanged(this, EventArgs.Empty);
         }
 
         private void RaiseDiagramChanging() {
-            if(mx != null) mx(this, EventArgs.Empty);
+            if(diagramChanging != null) diagramChanging(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -106,15 +106,15 @@ namespace Drasaza {
         /// </summary>
         private void RaiseDiagramChanged() {
             RequestFrameRepaint();
-            if(my != null) my(this, EventArgs.Empty);
+            if(diagramChanged != null) diagramChanged(this, EventArgs.Empty);
         }
 
         private void RaiseViewChanged() {
-            if(mz != null) mz(this, EventArgs.Empty);
+            if(viewChanged != null) viewChanged(this, EventArgs.Empty);
         }
 
         private void RaiseConnectionStateChanged() {
-            if(na != null) na(this, EventArgs.Empty);
+            if(connectionStateChanged != null) connectionStateChanged(this, EventArgs.Empty);
         }
 
         private void OnThemeChanged(object sender, EventArgs e) {
