@@ -305,12 +305,12 @@ namespace Drasaza {
             string insertId = insertReady && insertHover != null ? insertHover.Id : null;
             FlowEdge oldEdge = insertId == null ? null : proposed.Edges.FirstOrDefault(x => x.Id == insertId);
             string oldFrom = oldEdge == null ? null : oldEdge.From, oldTo = oldEdge == null ? null : oldEdge.To;
-            bool oldRight = oldEdge != null && FindNode(oldTo).Y > FindNode(oldFrom).Y;
+            bool oldForward = oldEdge != null && FindNode(oldTo).Y > FindNode(oldFrom).Y;
             // The preview stays on screen while a decision asks which branch continues.
             string branch = insertId == null ? null : InsertionBranch(node, insertId, proposed);
             EndPalettePreview();
             if (insertId != null && branch == null) { Report("Inserimento annullato: nessun blocco aggiunto."); return; }
-            if (branch == "skip") { insertId = null; oldFrom = oldTo = null; oldRight = false; }
+            if (branch == "skip") { insertId = null; oldFrom = oldTo = null; oldForward = false; }
             // The insertion is tried on the preview clone first, so a refused one changes nothing.
             if (insertId != null && !FlowInsertion.Apply(proposed, node.Id, insertId, branch)) { Report("Inserimento non disponibile. Nessuna modifica applicata."); return; }
             var previous = ModelPositions();
@@ -318,7 +318,7 @@ namespace Drasaza {
             if (!ReferenceEquals(owner, _diagram)) return;
             _diagram.Nodes.Add(node);
             bool applied = insertId != null && FlowInsertion.Apply(_diagram, node.Id, insertId, branch);
-            FlowPlacement.Reflow(_diagram, node.Id, oldFrom, oldTo, applied && oldRight);
+            FlowPlacement.Reflow(_diagram, node.Id, oldFrom, oldTo, applied && oldForward);
             SelectNode(node.Id); RaiseDiagramChanged();
             StartLanding(node.Id, false); AnimatePlacement(previous);
             Focus();

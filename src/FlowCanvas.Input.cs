@@ -209,7 +209,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
         string oldFrom = oldEdge == null ? null : oldEdge.From, oldTo = oldEdge == null ? null : oldEdge.To;
         // True when the old arrow's target lies below its source. This is used for reflow only
         // when the insertion was actually applied.
-        bool oldRight = oldEdge != null && FindNode(oldTo).Y > FindNode(oldFrom).Y;
+        bool oldForward = oldEdge != null && FindNode(oldTo).Y > FindNode(oldFrom).Y;
         Dictionary<string, PointF> origins = _dragOrigins, finalPositions = new Dictionary<string, PointF>();
         // Records where each dragged node ended up after snapping. These are the positions written
         // back once the undo snapshot has been taken.
@@ -237,7 +237,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
         try { branch = insertId == null ? null : InsertionBranch(moved, insertId, proposed); } finally { pendingDropPositions = null; pendingDropId = null; pendingDropDetached = false; }
         // "skip" keeps the dropped positions as final and clears the old arrow endpoints, so
         // Reflow receives no edge to adapt around.
-        if (branch == "skip") { foreach (string id in origins.Keys) finalPositions[id] = placed[id]; oldTo = null; oldFrom = null; oldRight = false; }
+        if (branch == "skip") { foreach (string id in origins.Keys) finalPositions[id] = placed[id]; oldTo = null; oldFrom = null; oldForward = false; }
         // An insertion target with no chosen branch means the choice was dismissed, so the model
         // is left unchanged.
         if (insertId != null && branch == null) { StartLanding(moved.Id, false); RequestFrameRepaint(); Report("Inserimento annullato: posizione e collegamenti conservati."); return; }
@@ -254,7 +254,7 @@ namespace Drasaza { public partial class FlowCanvas : Control {
         bool applied = inserted && FlowInsertion.Apply(_diagram, moved.Id, insertId, branch);
         // Local reflow runs only when exactly one block is selected. Group moves keep their
         // relative layout.
-        if (_selectedNodeIds.Count == 1) FlowPlacement.Reflow(_diagram, moved.Id, oldFrom, oldTo, applied && oldRight);
+        if (_selectedNodeIds.Count == 1) FlowPlacement.Reflow(_diagram, moved.Id, oldFrom, oldTo, applied && oldForward);
         RaiseDiagramChanged(); StartLanding(moved.Id, wasLifted); AnimatePlacement(placed);
         if (applied) Report("Blocco inserito nel percorso. Ctrl+Z ripristina posizione e collegamenti."); else if (changedDetach) Report(decision == "none" || wasNoDetach ? "Blocco staccato. I collegamenti precedenti sono liberi; tutte le caselle restano sul foglio. Ctrl+Z ripristina tutto." : "Blocco staccato: il percorso precedente è ricucito. Ctrl+Z ripristina tutto."); else if (insertId != null) Report("Blocco spostato. Inserimento annullato: la freccia precedente resta intatta."); else Report("Posizione aggiornata. Ctrl+Z ripristina anche gli adattamenti locali.");
     }
