@@ -50,7 +50,7 @@ namespace Drasaza {
             BackColor = Paper; ForeColor = Ink;
             _toolTip = new ToolTip();
             _pulseTimer = new Timer { Interval = 16 };
-            _pulseTimer.Tick += delegate { TickExperience(); };
+            _pulseTimer.Tick += delegate { TickFlowAnimation(); };
             InitManipulation();
             insertGlowTile = CreateInsertGlowTile();
             Ui.ThemeChanged += OnThemeChanged;

@@ -41,8 +41,8 @@ public partial class FlowCanvas : Control {
     /// <summary>
     /// The extra 120 ms keeps frames coming until the fill that trails the arrow has finished.
     /// </summary>
-    void TickExperience() { if (!Visible || !UiMotion.Enabled) { flowAnimating = false; _pulseTimer.Stop(); return; } RequestFrameRepaint(); if (flowClock.ElapsedMilliseconds >= flowDuration + 120) { flowAnimating = false; _pulseTimer.Stop(); } }
-    void PaintExperience(Graphics g) {
+    void TickFlowAnimation() { if (!Visible || !UiMotion.Enabled) { flowAnimating = false; _pulseTimer.Stop(); return; } RequestFrameRepaint(); if (flowClock.ElapsedMilliseconds >= flowDuration + 120) { flowAnimating = false; _pulseTimer.Stop(); } }
+    void PaintOverlays(Graphics g) {
         if (!string.IsNullOrEmpty(_currentEdgeId)) {
             EnsureScene();
             EdgeVisual edge;

@@ -39,7 +39,7 @@ namespace Drasaza
             if (IsConnecting)
                 DrawConnectionPreview(e.Graphics);
 
-            PaintExperience(e.Graphics);
+            PaintOverlays(e.Graphics);
             PaintInsertPreview(e.Graphics);
             PaintManipulationNode(e.Graphics);
             // While a dragged node hovers an insert target, it is painted again here, after the
