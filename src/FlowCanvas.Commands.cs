@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Linq;
-using System.Media;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Drawing = System.Drawing;

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Runtime;
-using System.Drawing.Imaging;
 using System.Drawing;
 using System.Linq;
-using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 namespace Drasaza { public partial class FlowCanvas : Control {
     protected override void OnMouseMove(MouseEventArgs e) {

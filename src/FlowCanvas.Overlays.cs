@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Drawing.Printing;
-using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Microsoft.Win32;
 namespace Drasaza {
 public partial class FlowCanvas : Control {
     void BeginFlowTravel(string id) {

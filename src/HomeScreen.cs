@@ -2,10 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using System.Diagnostics.CodeAnalysis;
-using System.Media;
-using System.Security;
-using System.Security.Cryptography;
 
 namespace Drasaza {
 internal sealed class HomeScreen : Panel {
