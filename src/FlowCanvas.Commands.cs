@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Drawing = System.Drawing;
 
 namespace Drasaza {
     public partial class FlowCanvas : Control {
@@ -165,14 +164,14 @@ namespace Drasaza {
             using (var bitmap = RenderExportBitmap()) bitmap.Save(path, ImageFormat.Png);
             Report("Diagramma esportato in PNG.");
         }
-        public Drawing.RectangleF GetExportContentBounds() {
+        public RectangleF GetExportContentBounds() {
             // The previous flag is restored rather than cleared, so these calls can nest inside an
             // export already in progress.
             var previous = _exportRendering;
             try { _exportRendering = true; return GetContentBounds(); }
             finally { _exportRendering = previous; }
         }
-        public System.Collections.Generic.IReadOnlyList<Drawing.PointF> GetExportRoute(FlowNode source, FlowNode target, string branch) {
+        public IReadOnlyList<PointF> GetExportRoute(FlowNode source, FlowNode target, string branch) {
             if (source == null) throw new ArgumentNullException("source");
             if (target == null) throw new ArgumentNullException("target");
             var previous = _exportRendering;
@@ -182,7 +181,7 @@ namespace Drasaza {
                 return RouteEdge(source, target, branch).AsReadOnly();
             } finally { _exportRendering = previous; }
         }
-        public void RenderExport(Drawing.Graphics graphics, Drawing.RectangleF visible, float scale) {
+        public void RenderExport(Graphics graphics, RectangleF visible, float scale) {
             if (graphics == null) throw new ArgumentNullException("graphics");
             if (scale <= 0f || float.IsNaN(scale) || float.IsInfinity(scale)) throw new ArgumentOutOfRangeException("scale");
             var state = graphics.Save();
@@ -192,7 +191,7 @@ namespace Drasaza {
                 DrawDiagram(graphics, visible, false, scale);
             } finally { _exportRendering = previous; graphics.Restore(state); }
         }
-        public Drawing.Bitmap RenderExportBitmap(float preferredScale = 2f) {
+        public Bitmap RenderExportBitmap(float preferredScale = 2f) {
             if (preferredScale <= 0f || float.IsNaN(preferredScale) || float.IsInfinity(preferredScale)) throw new ArgumentOutOfRangeException("preferredScale");
             var previousExport = _exportRendering;
             try {
